@@ -1,0 +1,14 @@
+using AppKit;
+using Foundation;
+
+namespace spiralreadermac
+{
+    static class MainClass
+    {
+        static void Main(string[] args)
+        {
+            NSApplication.Init();
+            NSApplication.Main(args);
+        }
+    }
+}
