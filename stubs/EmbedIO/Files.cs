@@ -1,0 +1,88 @@
+// Stand-in for the EmbedIO web server library (not served here): serving a static folder, on System.Net.HttpListener.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace EmbedIO.Files
+{
+    public sealed class FileModule : WebModuleBase
+    {
+        private static readonly Dictionary<string, string> MimeTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            [".html"] = "text/html", [".htm"] = "text/html", [".js"] = "text/javascript", [".css"] = "text/css",
+            [".png"] = "image/png", [".jpg"] = "image/jpeg", [".jpeg"] = "image/jpeg", [".svg"] = "image/svg+xml",
+            [".json"] = "application/json", [".ico"] = "image/x-icon", [".gif"] = "image/gif", [".woff"] = "font/woff",
+            [".woff2"] = "font/woff2", [".mp3"] = "audio/mpeg", [".wav"] = "audio/wav", [".pdf"] = "application/pdf",
+        };
+
+        private readonly string root;
+
+        public FileModule(string baseRoute, string fileSystemPath, bool isImmutable)
+            : base(baseRoute)
+        {
+            root = Path.GetFullPath(fileSystemPath).TrimEnd(Path.DirectorySeparatorChar);
+            IsImmutable = isImmutable;
+        }
+
+        public bool IsImmutable { get; }
+
+        // Only remembered: every request reads the file again.
+        public bool ContentCaching { get; private set; }
+
+        public FileModule WithContentCaching(bool value)
+        {
+            ContentCaching = value;
+            return this;
+        }
+
+        internal override async Task<bool> HandleAsync(IHttpContext context, string relativePath)
+        {
+            string method = context.Request.HttpMethod;
+            if (method != "GET" && method != "HEAD")
+            {
+                return false;
+            }
+            string path = root;
+            foreach (string segment in Segments(relativePath))
+            {
+                string name = Uri.UnescapeDataString(segment);
+                if (name == "." || name == ".." || name.IndexOfAny(new[] { '/', '\\', ':' }) >= 0
+                    || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                {
+                    return false;
+                }
+                path = Path.Combine(path, name);
+            }
+            if (Directory.Exists(path))
+            {
+                path = Path.Combine(path, "index.html");
+            }
+            path = Path.GetFullPath(path);
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(path))
+            {
+                return false;
+            }
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                context.Response.ContentType = MimeTypes.TryGetValue(Path.GetExtension(path), out string type) ? type : "application/octet-stream";
+                context.Response.ContentLength64 = file.Length;
+                if (method == "GET")
+                {
+                    await file.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
+                }
+            }
+            return true;
+        }
+    }
+
+    public static class FileModuleExtensions
+    {
+        public static WebServer WithStaticFolder(this WebServer server, string baseRoute, string fileSystemPath, bool isImmutable, Action<FileModule> configure)
+        {
+            var module = new FileModule(baseRoute, fileSystemPath, isImmutable);
+            configure?.Invoke(module);
+            return server.AddModule(module);
+        }
+    }
+}
