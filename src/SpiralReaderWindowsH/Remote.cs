@@ -46,7 +46,7 @@ namespace SpiralReaderWindowsH
         {
             string result = "{\"success\":true}";
             dynamic result_json = JsonConvert.DeserializeObject(Remote.DoRemoteCall("?a=gLU&username=" + EncodeUrlValue(username) + "&pass=" + EncodeUrlValue(pass)));
-            if (result_json.success)
+            if ((bool)result_json.success)
             {
                 // totalrs zero with success true means the credentials were rejected.
                 if (Convert.ToInt32(result_json.totalrs) > 0)
@@ -77,7 +77,7 @@ namespace SpiralReaderWindowsH
             GetRemoteUsrToken();
 
             dynamic result_json = JsonConvert.DeserializeObject(Remote.DoRemoteCall("?a=gLMarc&l=" + EncodeUrlValue(licencia) + "&u=" + EncodeUrlValue(LocalData.userkey) + "&t=" + LocalData.token));
-            if (result_json.success)
+            if ((bool)result_json.success)
             {
                 int Totalrs = result_json.totalrs;
                 for (int i = 0; i < Totalrs; i++)

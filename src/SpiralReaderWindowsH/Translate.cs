@@ -18,7 +18,7 @@ namespace SpiralReaderWindowsH
             // because a failing request throws out of GetResponse.
             string result = "[{\"detectedLanguage\":{\"language\":\"es\",\"score\":1.0},\"translations\":[{\"text\":\"Por el momento el servicio no esta disponible\"}]}]";
             string key = "YOUR_TRANSLATOR_SUBSCRIPTION_KEY";
-            string endpoint = "https://api.cognitive.microsofttranslator.com";
+            string endpoint = Environment.GetEnvironmentVariable("SPIRAL_TRANSLATOR") ?? "https://api.cognitive.microsofttranslator.com";
             string route = "/translate?api-version=3.0";
             // lang is appended to the query string without encoding, and a comma-separated list
             // like "de,fr" asks for several targets in one call.
