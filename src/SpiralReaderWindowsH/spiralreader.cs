@@ -199,7 +199,7 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
                     string newline="";
                     if (openIndex!=-1 && closeIndex!=-1)
                     {
-                        var name = line.Substring(openIndex + 1, closeIndex - openIndex);
+                        var name = line.Substring(openIndex + 1, closeIndex - openIndex - 1);
                         name=name.Replace("\"", "");
                         if (name.IndexOf("../") != -1)
                         {
@@ -209,7 +209,7 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
                         {
                             newline = bPath + licencia + "?f=" + fileDirectory + "/" + name;
                         }
-                        line = newline;
+                        line = line.Substring(0, openIndex + 1) + newline + line.Substring(closeIndex);
                     }
                 }
                 sb.Append(line);

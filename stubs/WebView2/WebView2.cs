@@ -1,11 +1,9 @@
 // Stand-in for the WebView2 WinForms control (Microsoft.Web.WebView2.WinForms; the WebView2 runtime doesn't run here): a plain control that opens Source in the browser named by SPIRAL_BROWSER, or prints the address when it is unset.
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
@@ -17,7 +15,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
     public class WebView2 : Control, ISupportInitialize
     {
-        private readonly List<string> profileDirs = new List<string>();
         private bool initializing;
         private Uri source;
         private Process browser;
@@ -88,70 +85,30 @@ namespace Microsoft.Web.WebView2.WinForms
             }
         }
 
-        // Starts "PROGRAM EXTRA --app=URL --user-agent=UA ..." from SPIRAL_BROWSER with a fresh
-        // profile folder, closing the browser opened before; without SPIRAL_BROWSER it prints the address.
+        // Starts the program of SPIRAL_BROWSER (its first word; the rest are its arguments) on Source with the user
+        // agent and a fresh profile folder, closing the browser opened before; without SPIRAL_BROWSER it prints the address.
         private void Open()
         {
             string userAgent = CoreWebView2.Settings.UserAgent;
             string command = Environment.GetEnvironmentVariable("SPIRAL_BROWSER");
             if (string.IsNullOrWhiteSpace(command))
             {
-                Console.WriteLine("WebView2 stand-in: open " + source.AbsoluteUri + " (user agent: " + (userAgent ?? "default") + ")");
+                Console.WriteLine("WebView2 stand-in: open " + source.AbsoluteUri + " (user agent: " + userAgent + ")");
                 return;
             }
-
             CloseBrowser();
-            string[] words = command.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = command.Trim().Split(new[] { ' ' }, 2);
             string profileDir = Path.Combine(Path.GetTempPath(), "spiral-browser-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(profileDir);
-            profileDirs.Add(profileDir);
-
-            var arguments = new List<string>(words.Skip(1));
-            arguments.Add("--app=" + source.AbsoluteUri);
-            if (!string.IsNullOrEmpty(userAgent))
-            {
-                arguments.Add("--user-agent=" + userAgent);
-            }
-            arguments.Add("--user-data-dir=" + profileDir);
-            arguments.Add("--no-first-run");
-            arguments.Add("--disable-background-networking");
-            arguments.Add("--disable-component-update");
-            arguments.Add("--disable-sync");
-
-            var startInfo = new ProcessStartInfo
-            {
-                FileName = words[0],
-                Arguments = string.Join(" ", arguments.Select(Quote)),
-                UseShellExecute = false,
-            };
-            browser = Process.Start(startInfo);
-        }
-
-        private static string Quote(string argument)
-        {
-            return "\"" + argument.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            browser = Process.Start(words[0], (words.Length > 1 ? words[1] : "") + " \"--app=" + source.AbsoluteUri + "\" \"--user-agent=" + userAgent
+                + "\" \"--user-data-dir=" + profileDir + "\" --no-first-run --disable-background-networking --disable-component-update --disable-sync");
         }
 
         private void CloseBrowser()
         {
-            if (browser == null)
+            if (browser != null && !browser.HasExited)
             {
-                return;
+                browser.Kill();
             }
-            try
-            {
-                if (!browser.HasExited)
-                {
-                    browser.Kill();
-                    browser.WaitForExit(5000);
-                }
-            }
-            catch (InvalidOperationException)
-            {
-                // It had already gone.
-            }
-            browser.Dispose();
-            browser = null;
         }
 
         protected override void Dispose(bool disposing)
@@ -159,21 +116,6 @@ namespace Microsoft.Web.WebView2.WinForms
             if (disposing)
             {
                 CloseBrowser();
-                foreach (string dir in profileDirs)
-                {
-                    try
-                    {
-                        Directory.Delete(dir, true);
-                    }
-                    catch (IOException)
-                    {
-                        // Left behind in the temp folder if the browser still holds it.
-                    }
-                    catch (UnauthorizedAccessException)
-                    {
-                    }
-                }
-                profileDirs.Clear();
             }
             base.Dispose(disposing);
         }
