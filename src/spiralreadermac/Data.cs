@@ -4,7 +4,7 @@ using System.Collections.Specialized;
 using EmbedIO;
 using EmbedIO.WebApi;
 using EmbedIO.Routing;
-using DataClass;
+using static spiralreadermac.DataClass;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

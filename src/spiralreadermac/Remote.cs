@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using DataClass;
+using static spiralreadermac.DataClass;
 using LiteDB;
 using Newtonsoft.Json;
 using System.Linq;
@@ -15,11 +15,11 @@ namespace spiralreadermac
     public class Remote
     {
 
-        public readonly static string WebService = "https://books.example/ws/";
+        public readonly static string WebService = Environment.GetEnvironmentVariable("SPIRAL_WEBSERVICE") ?? "https://books.example/ws/";
         static string BaseWebURL = "https://books.example/";
         public readonly static string URLregistro = BaseWebURL + "Nusr.aspx";
         public readonly static string URLPass = BaseWebURL + "Opass.aspx";
-        static string URL_OxfordApi = "https://od-api.oxforddictionaries.com:443/api/v2/entries/";
+        static string URL_OxfordApi = Environment.GetEnvironmentVariable("SPIRAL_DICTIONARY") ?? "https://od-api.oxforddictionaries.com:443/api/v2/entries/";
         static string OXFORD_appid = "YOUR_OXFORD_APP_ID";
         static string OXFORD_key = "YOUR_OXFORD_APP_KEY";
 
@@ -95,7 +95,7 @@ namespace spiralreadermac
         {
             string result = "{\"success\":true}";
             dynamic result_json = JsonConvert.DeserializeObject(Remote.DoRemoteCall("?a=gLU&username=" + EncodeUrlValue(username) + "&pass=" + EncodeUrlValue(pass)));
-            if (result_json.success)
+            if ((bool)result_json.success)
             {
 
                 // totalrs is the row count the service reports; zero with success true means the
@@ -129,7 +129,7 @@ namespace spiralreadermac
             GetRemoteUsrToken(); // by default
 
             dynamic result_json = JsonConvert.DeserializeObject(Remote.DoRemoteCall("?a=gLMarc&l=" + EncodeUrlValue(licencia) + "&u=" + EncodeUrlValue(LocalData.userkey) + "&t=" + LocalData.token));
-            if (result_json.success)
+            if ((bool)result_json.success)
             {
 
                 // The loop trusts totalrs as the length of rs; a larger count would index past the

@@ -1,0 +1,154 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using spiralreadermac;
+using Xunit;
+
+namespace SpiralReaderMac.Tests
+{
+    [Collection("mac")]
+    public class MacJobsTests
+    {
+        readonly MacProgram program;
+
+        public MacJobsTests(MacProgram program)
+        {
+            this.program = program;
+            program.SignIn();
+        }
+
+        [Fact]
+        public void StartOpensWelcomeUntilALoginIsRemembered()
+        {
+            Assert.Equal("http://localhost:8820/view/?v=welcome.html&s=welcome.js", program.FirstView);
+            Assert.Equal("http://localhost:8820/view/?v=main.html&s=main.js", program.Launch());
+            program.Api("removelocal");
+            Assert.Equal("http://localhost:8820/view/?v=welcome.html&s=welcome.js", program.Launch());
+        }
+
+        [Fact]
+        public void ViewComposerJoinsViewsAndScriptsInsideViewOnly()
+        {
+            string root = Foundation.NSBundle.MainBundle.ResourcePath;
+            File.WriteAllText(Path.Combine(root, "outside.html"), "OUTSIDE-VIEW");
+            string page = program.Get("view/?v=welcome.html,main.html,../outside.html&s=welcome.js&f=LIC-PDF-1");
+            Assert.Contains("<script src=\"/script/welcome.js?v=", page);
+            Assert.Contains("var file='LIC-PDF-1';", page);
+            Assert.Contains(File.ReadAllText(Path.Combine(root, "view", "welcome.html")) + File.ReadAllText(Path.Combine(root, "view", "main.html")), page);
+            Assert.DoesNotContain("OUTSIDE-VIEW", page);
+        }
+
+        [Fact]
+        public void WelcomeViewComesWithItsScriptAndLibraries()
+        {
+            Assert.Contains("<form id=\"login\">", program.Get("view/?v=welcome.html&s=welcome.js"));
+            Assert.Contains("api('login'", program.Get("script/welcome.js"));
+            Assert.Contains("function api(", program.Get("script/utils.js"));
+            Assert.Contains("jQuery v3.2.1", program.Get("script/jquery-3.2.1.min.js"));
+        }
+
+        [Fact]
+        public void SignInAndOut()
+        {
+            Assert.Equal("{\"success\":false,\"reason\":\"invalid login\"}", program.Api("login&u=lector&p=wrong&s=0"));
+            Assert.Equal("{\"success\":true}", program.SignIn());
+            Assert.Equal("U1000000001", (string)program.ApiJson("getToken")["u"]);
+            Assert.Equal("{\"success\":true}", program.Api("removelocal"));
+            Assert.False(LocalData.GetUserLocal());
+        }
+
+        [Fact]
+        public void AccountIsShownAndChangedOnlyWithItsPassword()
+        {
+            Assert.Equal("Ana Lectora", (string)program.ApiJson("usrdata")["nombre"]);
+            Assert.False((bool)program.ApiJson("uusrdata&nombre=Ana&password=wrong&npassword=x")["success"]);
+        }
+
+        [Fact]
+        public void ShelfShowsCurrentLicencesWithCovers()
+        {
+            var rows = program.ApiJson("getremoteitems&shelf=1&prestamo=&perpetuidad=&vigente=1&descargada=")["rs"].Select(r => (string)r["licencia"]).ToList();
+            Assert.Contains("LIC-EPB-1", rows);
+            Assert.DoesNotContain("LIC-PDF-2", rows);
+            Assert.Equal(0x89, program.Client.GetByteArrayAsync(MacProgram.Local + "api/rp/IK-PDF-101").Result[0]);
+        }
+
+        [Fact]
+        public void LibraryCatalogueIsSearchedAndLentOffline()
+        {
+            var library = program.ApiJson("getBiblioteca")["rs"].Single();
+            Assert.Equal(0x89, program.Client.GetByteArrayAsync(MacProgram.Local + "api/rl/" + library["logo"]).Result[0]);
+            var found = program.ApiJson("getBooksBiblioteca&idcliente=" + library["idcliente"] + "&bibliosearch=faro&page=1&limit=10")["rs"];
+            Assert.Equal(101, (int)found.Single()["idlibro"]);
+
+            string licencia = (string)program.ApiJson("getOffline&idcliente=" + library["idcliente"] + "&ndias=7&idlibro=101")["licencia"];
+            Assert.Equal("{\"success\":true}", program.Download(licencia));
+            Assert.Equal("{\"success\":true}", program.Api("checkbook&licencia=" + licencia));
+        }
+
+        [Fact]
+        public void DownloadedPdfIsReadHereAndItsPageKept()
+        {
+            Assert.Equal("{\"success\":false}", program.Api("checkbook&licencia=LIC-PDF-1"));
+            program.Download("LIC-PDF-1");
+            Assert.Equal("{\"success\":true}", program.Api("checkbook&licencia=LIC-PDF-1"));
+            Assert.Contains("\"licencia\":\"LIC-PDF-1\"", program.Api("listLicencia"));
+            Assert.StartsWith("%PDF", program.Get("api/f/LIC-PDF-1"));
+            Assert.Equal(0x89, program.Client.GetByteArrayAsync(MacProgram.Local + "api/lp/LIC-PDF-1").Result[0]);
+
+            Assert.Equal("{\"success\":true,\"page\":1}", program.Api("getLastPage&licencia=LIC-PDF-1"));
+            program.Api("savePageLocal&licencia=LIC-PDF-1&page=3");
+            Assert.Equal("{\"success\":true,\"page\":3}", program.Api("getLastPage&licencia=LIC-PDF-1"));
+        }
+
+        [Fact]
+        public void BookmarksAreKeptHereAndSentOn()
+        {
+            program.Api("saveMarcador&licencia=LIC-EPB-1&page=2&texto=el muelle&etiqueta=nota");
+            var mark = program.ApiJson("getPageMarcador&licencia=LIC-EPB-1&page=2")["rs"].Single();
+            Assert.Contains(program.Remote("gLMarc&l=LIC-EPB-1")["rs"], r => (string)r["texto"] == "el muelle");
+            program.Api("removeMarcador&id=" + mark["id"]);
+            Assert.Empty(program.ApiJson("getAllMarcador&licencia=LIC-EPB-1")["rs"]);
+            Assert.Empty(program.Remote("gLMarc&l=LIC-EPB-1")["rs"]);
+
+            program.Remote("uLMarc&l=LIC-EPB-1&p=4&dt=2026/01/02 10:00:00&txt=la tormenta&et=b&d=0");
+            program.Api("syncMarc&licencia=LIC-EPB-1");
+            program.Api("syncMarc&licencia=LIC-EPB-1");
+            Assert.Equal(4, (int)program.ApiJson("getAllMarcador&licencia=LIC-EPB-1")["rs"].Single()["page"]);
+        }
+
+        [Fact]
+        public void CitationsComeFromTheBookAndTheService()
+        {
+            program.Download("LIC-EPB-1");
+            Assert.Contains("Cuentos del puerto", program.Api("getCitaciones&licencia=LIC-EPB-1"));
+            Assert.Contains("Cuentos del puerto", program.Api("getremoteCit&licencia=LIC-EPB-1"));
+        }
+
+        [Fact]
+        public void WordsAreTranslatedAndDefined()
+        {
+            Assert.Contains("lighthouse", program.Api("translate&lang=en&text=el faro"));
+            Assert.NotEmpty(program.ApiJson("gdefnition&word=casa")["results"][0]["lexicalEntries"][0]["entries"][0]["senses"]);
+            Assert.False((bool)program.ApiJson("gdefnition&word=zzzz")["success"]);
+        }
+
+        [Fact]
+        public void GivenBackBookLeavesThisMac()
+        {
+            program.Download("LIC-AUD-1");
+            Assert.Equal("{\"success\":true}", program.Api("removeItem&licencia=LIC-AUD-1"));
+            Assert.DoesNotContain("LIC-AUD-1", program.Api("listLicencia"));
+            Assert.Equal("{\"success\":false}", program.Api("checkbook&licencia=LIC-AUD-1"));
+        }
+
+        [Fact]
+        public void PromoCodeMakesALicenceOnce()
+        {
+            Assert.False((bool)program.ApiJson("validateCode&codigo=NO-SUCH-CODE")["success"]);
+            var promo = program.ApiJson("validateCode&codigo=OTONO-2024")["rs"][0];
+            Assert.True((bool)program.ApiJson("getCode&idpromoc=" + promo["idpromoc"] + "&prestamo=1&perpetuidad=0&nprestamo=15&idlibro=104")["success"]);
+            Assert.False((bool)program.ApiJson("validateCode&codigo=OTONO-2024")["success"]);
+        }
+    }
+}
