@@ -279,6 +279,7 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
                     selectedfile = EpubContent.GetFirstEpubEntry(licencia);
                 }
                 MemoryStream outStream = LocalData.GetEpubContentFile(licencia, "dcf", selectedfile);
+                if (EpubContent.IsHtml(selectedfile)) HttpContext.Response.ContentType = "text/html";
                 if (selectedfile.IndexOf(".css") != -1) HttpContext.Response.ContentType = "text/css";
                 if (selectedfile.IndexOf(".svg") != -1) HttpContext.Response.ContentType = "image/svg+xml";
                 if (selectedfile.IndexOf(".js") != -1) HttpContext.Response.ContentType = "text/javascript";

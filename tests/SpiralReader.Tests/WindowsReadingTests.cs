@@ -32,6 +32,7 @@ namespace SpiralReader.Tests
             Assert.Equal(new[] { "OEBPS/Text/cap1.xhtml", "OEBPS/Text/cap1_1.xhtml", "OEBPS/Text/cap2.xhtml" }, files);
 
             Assert.Contains("La llegada</h1>", Text("epubview/LIC-EPB-1"));
+            Assert.Equal("text/html", program.Get("epubview/LIC-EPB-1?f=OEBPS/Text/cap1.xhtml").Content.Headers.ContentType.MediaType);
             string chapter = Text("epubview/LIC-EPB-1?f=OEBPS/Text/cap1.xhtml");
             Assert.Contains("href=\"" + Epub + "OEBPS/Styles/style.css\"", chapter);
             Assert.Contains("src=\"" + Epub + "OEBPS/Images/faro.png\"", chapter);

@@ -30,5 +30,13 @@ namespace SpiralReader.Tests
             Assert.Equal("{\"success\":true,\"page\":9}", program.Api("getLastPage&licencia=L-READ"));
             Assert.Equal("{\"success\":true,\"page\":1}", program.Api("getLastPage&licencia=L-OTHER"));
         }
+
+        [Fact]
+        public void StartPageOffersTheSignInForm()
+        {
+            string page = program.Get("welcome.html").Content.ReadAsStringAsync().Result;
+            Assert.Contains("<form id=\"f\"", page);
+            Assert.Contains("a: 'login'", page);
+        }
     }
 }
