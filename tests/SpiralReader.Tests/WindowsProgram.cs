@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Net;
 using System.Net.Http;
 using EmbedIO;
-using Newtonsoft.Json.Linq;
 using SpiralReaderWindowsH;
 using Xunit;
 
@@ -15,7 +12,7 @@ namespace SpiralReader.Tests
     // The Windows program's server as Program.Main starts it, on an empty SpiralDocs folder of the tests' own
     // (test.runsettings points HOME elsewhere), called with the equipment user agent that Form1 sets, and the
     // book service stand-in on the address that test.runsettings gives the program.
-    public class WindowsProgram : IDisposable
+    public class WindowsProgram : ProgramCalls, IDisposable
     {
         public const int ServicePort = 8830;
         public readonly HttpClient Client = new HttpClient();
@@ -39,34 +36,14 @@ namespace SpiralReader.Tests
             return Client.GetAsync(LocalData.baseLocalURL + path).Result;
         }
 
-        public string Api(string query)
+        public override string Api(string query)
         {
             return Get("api/?a=" + query).Content.ReadAsStringAsync().Result;
         }
 
-        public JObject ApiJson(string query)
-        {
-            return JObject.Parse(Api(query));
-        }
+        protected override string ServiceUrl => Service.Url;
 
-        public string SignIn()
-        {
-            return Api("login&u=lector&p=lector123&s=1");
-        }
-
-        // Asks the book service itself, as the signed-in user with a fresh token.
-        public JObject Remote(string query)
-        {
-            var t = ApiJson("getToken");
-            return JObject.Parse(new WebClient().DownloadString(Service.Url + "ws/?a=" + query + "&i=" + t["u"] + "&u=" + t["u"] + "&t=" + t["t"]));
-        }
-
-        // Downloads a licence of the shelf through getLicencia with the fields of its row, as the shelf page does.
-        public string Download(string licencia)
-        {
-            var row = (JObject)ApiJson("getremoteitems&prestamo=&perpetuidad=&descargada=")["rs"].First(r => (string)r["licencia"] == licencia);
-            return Api("getLicencia&" + string.Join("&", row.Properties().Select(p => p.Name + "=" + Uri.EscapeDataString((string)p.Value))));
-        }
+        protected override string ShelfQuery => "getremoteitems&prestamo=&perpetuidad=&descargada=";
 
         public void Dispose()
         {
