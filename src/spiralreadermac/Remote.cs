@@ -43,7 +43,7 @@ namespace spiralreadermac
                 Stream s = request.GetResponse().GetResponseStream();
                 StreamReader Reader = new StreamReader(s);
                 result = Reader.ReadToEnd();
-
+                Reader.Close();
             }
             catch (Exception ex)
             {

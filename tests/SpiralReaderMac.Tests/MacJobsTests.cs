@@ -130,7 +130,8 @@ namespace SpiralReaderMac.Tests
         {
             Assert.Contains("lighthouse", program.Api("translate&lang=en&text=el faro"));
             Assert.NotEmpty(program.ApiJson("gdefnition&word=casa")["results"][0]["lexicalEntries"][0]["entries"][0]["senses"]);
-            Assert.False((bool)program.ApiJson("gdefnition&word=zzzz")["success"]);
+            Assert.NotEmpty(program.ApiJson("gdefnition&word=faro")["results"][0]["lexicalEntries"][0]["entries"][0]["senses"]);
+            Assert.Contains("404", program.Api("gdefnition&word=zzzz"));
         }
 
         [Fact]
