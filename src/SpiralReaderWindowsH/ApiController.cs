@@ -99,7 +99,7 @@ namespace SpiralReaderWindowsH
                     case "saveMarcador":
                         LocalData.SaveMarcadorLocal(new LicenciaMarcador() { licencia = query["licencia"], page = Convert.ToInt32(query["page"]), datemarcador = DateTime.Now.ToUniversalTime(), texto = query["texto"], etiqueta = query["etiqueta"] });
                         Remote.GetRemoteUsrToken();
-                        Remote.DoRemoteCall("?a=uLMarc&l=" + query["licencia"] + "&p=" + query["page"] + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + query["texto"] + "&et=" + query["etiqueta"] + "&d=0&u=" + LocalData.userkey + "&t=" + LocalData.token);
+                        Remote.DoRemoteCall("?a=uLMarc&l=" + query["licencia"] + "&p=" + query["page"] + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + Remote.EncodeUrlValue(query["texto"]) + "&et=" + Remote.EncodeUrlValue(query["etiqueta"]) + "&d=0&u=" + LocalData.userkey + "&t=" + LocalData.token);
                         res = "{\"success\":true}";
                         break;
                     case "saveEpubMarcador":
@@ -147,7 +147,7 @@ namespace SpiralReaderWindowsH
                         break;
                     case "uusrdata":
                         Remote.GetRemoteUsrToken();
-                        res = Remote.DoRemoteCall("?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + query["nombre"] + "&p=" + query["password"] + "&x=" + query["npassword"]);
+                        res = Remote.DoRemoteCall("?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + Remote.EncodeUrlValue(query["nombre"]) + "&p=" + Remote.EncodeUrlValue(query["password"]) + "&x=" + Remote.EncodeUrlValue(query["npassword"]));
                         break;
                     case "checkbook":
                         var fil = LocalData.GetBookFile(query["licencia"], "dci");
@@ -222,7 +222,7 @@ namespace SpiralReaderWindowsH
                         break;
                     case "validateCode":
                         Remote.GetRemoteUsrToken();
-                        res = Remote.DoRemoteCall("?a=vCD&i=" + LocalData.userkey + "&c=" + query["codigo"] + "&t=" + LocalData.token);
+                        res = Remote.DoRemoteCall("?a=vCD&i=" + LocalData.userkey + "&c=" + Remote.EncodeUrlValue(query["codigo"]) + "&t=" + LocalData.token);
                         break;
                     case "getCode":
                         Remote.GetRemoteUsrToken();

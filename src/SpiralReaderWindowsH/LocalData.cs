@@ -518,7 +518,7 @@ namespace SpiralReaderWindowsH
                     {
                        foreach (var t in rs)
                         {
-                            string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":\"" + t.texto + "\",\"etiqueta\":\"" + t.etiqueta + "\", \"page\":" + t.page.ToString() + "}";
+                            string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":" + JsonConvert.ToString(t.texto) + ",\"etiqueta\":" + JsonConvert.ToString(t.etiqueta) + ", \"page\":" + t.page.ToString() + "}";
                             if (xstr == "")
                             {
                                 xstr = itemxref;
@@ -553,7 +553,7 @@ namespace SpiralReaderWindowsH
                 {
                     foreach (var t in rs)
                     {
-                        string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":\"" + t.texto + "\",\"etiqueta\":\"" + t.etiqueta + "\", \"filename\":\"" + t.filename + "\"}";
+                        string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":" + JsonConvert.ToString(t.texto) + ",\"etiqueta\":" + JsonConvert.ToString(t.etiqueta) + ", \"filename\":\"" + t.filename + "\"}";
                         if (xstr == "")
                         {
                             xstr = itemxref;
@@ -591,7 +591,7 @@ namespace SpiralReaderWindowsH
                 {
                     foreach (var t in rs)
                     {
-                        string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":\"" + t.texto + "\",\"licencia\":\"" + t.licencia + "\",\"etiqueta\":\"" + t.etiqueta + "\", \"page\":" + t.page.ToString() + "}";
+                        string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":" + JsonConvert.ToString(t.texto) + ",\"licencia\":\"" + t.licencia + "\",\"etiqueta\":" + JsonConvert.ToString(t.etiqueta) + ", \"page\":" + t.page.ToString() + "}";
                         if (xstr == "")
                         {
                             xstr = itemxref;
@@ -625,7 +625,7 @@ namespace SpiralReaderWindowsH
                 {
                     foreach (var t in rs)
                     {
-                        string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":\"" + t.texto + "\",\"licencia\":\"" + t.licencia + "\",\"etiqueta\":\"" + t.etiqueta + "\", \"filename\":\"" + t.filename + "\"}";
+                        string itemxref = "{\"id\":" + t.Id.ToString() + ",\"texto\":" + JsonConvert.ToString(t.texto) + ",\"licencia\":\"" + t.licencia + "\",\"etiqueta\":" + JsonConvert.ToString(t.etiqueta) + ", \"filename\":\"" + t.filename + "\"}";
                         if (xstr == "")
                         {
                             xstr = itemxref;
@@ -659,7 +659,7 @@ namespace SpiralReaderWindowsH
                 string txt = rs.texto;
                 c.Delete(id);
                 Remote.GetRemoteUsrToken();
-                Remote.DoRemoteCall("?a=uLMarc&l=" + licencia + "&p=" + page + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + txt + "&et=delete&d=1&u=" + userkey + "&t=" + token);
+                Remote.DoRemoteCall("?a=uLMarc&l=" + licencia + "&p=" + page + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + Remote.EncodeUrlValue(txt) + "&et=delete&d=1&u=" + userkey + "&t=" + token);
 
             }
             return qRS;

@@ -142,7 +142,7 @@ namespace SpiralReaderWindowsH
             return Convert.ToBase64String(ms.ToArray());
         }
 
-        static string EncodeUrlValue(string value)
+        internal static string EncodeUrlValue(string value)
         {
             return value == null ? "" : Uri.EscapeDataString(value);
         }

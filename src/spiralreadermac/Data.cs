@@ -50,7 +50,7 @@ namespace spiralreadermac
 
 				case "validateCode":
 					Remote.GetRemoteUsrToken();
-					u = "?a=vCD&i=" + LocalData.userkey + "&c=" + columns["codigo"] + "&t=" + LocalData.token ;
+					u = "?a=vCD&i=" + LocalData.userkey + "&c=" + Remote.EncodeUrlValue(columns["codigo"]) + "&t=" + LocalData.token ;
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
@@ -69,7 +69,7 @@ namespace spiralreadermac
 
 				case "getBooksBiblioteca":
 					Remote.GetRemoteUsrToken();
-					u = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + columns["idcliente"] + "&o=" + columns["bibliosearch"] +
+					u = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + columns["idcliente"] + "&o=" + Remote.EncodeUrlValue(columns["bibliosearch"]) +
 						"&ep=0&p=" + columns["page"]+ "&l=" + columns["limit"];
 					responseString = Remote.DoRemoteCall(u);
 					break;
@@ -132,7 +132,7 @@ namespace spiralreadermac
 
 				case "translate":
 					Remote.GetRemoteUsrToken();
-					u = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + columns["lang"]  + "&x=" + columns["text"];
+					u = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + columns["lang"]  + "&x=" + Remote.EncodeUrlValue(columns["text"]);
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
@@ -145,7 +145,7 @@ namespace spiralreadermac
 				case "saveMarcador":
 					LocalData.SaveMarcadorLocal(new LicenciaMarcador {licencia = columns["licencia"], page = Convert.ToInt32(columns["page"]), datemarcador = DateTime.Now.ToUniversalTime(), texto = columns["texto"], etiqueta = columns["etiqueta"]});
 					Remote.GetRemoteUsrToken();
-					u = "?a=uLMarc&l=" + columns["licencia"] + "&p=" + columns["page"] + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + columns["texto"] + "&et=" + columns["etiqueta"] + "&d=0" + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
+					u = "?a=uLMarc&l=" + columns["licencia"] + "&p=" + columns["page"] + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + Remote.EncodeUrlValue(columns["texto"]) + "&et=" + Remote.EncodeUrlValue(columns["etiqueta"]) + "&d=0" + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
 					Remote.DoRemoteCall(u);
 
 					responseString = "{\"success\":true}";
@@ -181,7 +181,7 @@ namespace spiralreadermac
 
 				case "uusrdata":
 					Remote.GetRemoteUsrToken();
-					u = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + columns["nombre"] + "&p=" + columns["password"] + "&x=" + columns["npassword"];
+					u = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + Remote.EncodeUrlValue(columns["nombre"]) + "&p=" + Remote.EncodeUrlValue(columns["password"]) + "&x=" + Remote.EncodeUrlValue(columns["npassword"]);
 					responseString = Remote.DoRemoteCall(u);
 					break;
 

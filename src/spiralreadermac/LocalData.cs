@@ -330,7 +330,7 @@ namespace spiralreadermac
             {
                 var c = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
                 var rs = c.Find(x => licencia.Equals(licencia), 0, Int32.MaxValue).Where(t => t.page == Convert.ToInt32(page) && t.licencia == licencia);
-                return MarcadoresJson(rs.Select(t => "{\"id\":" + t.Id.ToString() + ",\"texto\":\"" + t.texto + "\",\"etiqueta\":\"" + t.etiqueta + "\", \"page\":" + t.page.ToString() + "}"));
+                return MarcadoresJson(rs.Select(t => "{\"id\":" + t.Id.ToString() + ",\"texto\":" + JsonConvert.ToString(t.texto) + ",\"etiqueta\":" + JsonConvert.ToString(t.etiqueta) + ", \"page\":" + t.page.ToString() + "}"));
             }
         }
 
@@ -340,7 +340,7 @@ namespace spiralreadermac
             {
                 var c = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
                 var rs = c.Find(x => licencia.Equals(licencia), 0, Int32.MaxValue).Where(t => t.licencia == licencia);
-                return MarcadoresJson(rs.Select(t => "{\"id\":" + t.Id.ToString() + ",\"texto\":\"" + t.texto + "\",\"licencia\":\"" + t.licencia + "\",\"etiqueta\":\"" + t.etiqueta + "\", \"page\":" + t.page.ToString() + "}"));
+                return MarcadoresJson(rs.Select(t => "{\"id\":" + t.Id.ToString() + ",\"texto\":" + JsonConvert.ToString(t.texto) + ",\"licencia\":\"" + t.licencia + "\",\"etiqueta\":" + JsonConvert.ToString(t.etiqueta) + ", \"page\":" + t.page.ToString() + "}"));
             }
         }
 
@@ -364,7 +364,7 @@ namespace spiralreadermac
                 string txt = rs.texto;
                 c.Delete(id);
                 Remote.GetRemoteUsrToken();
-                Remote.DoRemoteCall("?a=uLMarc&l=" + licencia + "&p=" + page + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + txt + "&et=delete&d=1&u=" + userkey + "&t=" + token);
+                Remote.DoRemoteCall("?a=uLMarc&l=" + licencia + "&p=" + page + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + Remote.EncodeUrlValue(txt) + "&et=delete&d=1&u=" + userkey + "&t=" + token);
             }
             return qRS;
         }

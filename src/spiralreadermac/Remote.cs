@@ -214,7 +214,7 @@ namespace spiralreadermac
             return dt.Year.ToString() + "/" + fillZero(dt.Month) + "/" + fillZero(dt.Day) + " " + fillZero(dt.Hour) + ":" + fillZero(dt.Minute) + ":" + fillZero(dt.Second);
         }
 
-        static string EncodeUrlValue(string value)
+        internal static string EncodeUrlValue(string value)
         {
             // Null becomes an empty parameter value instead of throwing inside
             // Uri.EscapeDataString.

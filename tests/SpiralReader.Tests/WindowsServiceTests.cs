@@ -97,15 +97,17 @@ namespace SpiralReader.Tests
         [Fact]
         public void BookmarksAreKeptHereAndSentOn()
         {
-            Assert.Equal("{\"success\":true}", program.Api("saveMarcador&licencia=LIC-PDF-1&page=3&texto=la niña&etiqueta=nota"));
+            // A quote, an ampersand and a line break must reach the list and the service whole.
+            string texto = "\"sal\" & pimienta\nla niña";
+            Assert.Equal("{\"success\":true}", program.Api("saveMarcador&licencia=LIC-PDF-1&page=3&texto=" + Uri.EscapeDataString(texto) + "&etiqueta=nota"));
             var mark = program.ApiJson("getPageMarcador&licencia=LIC-PDF-1&page=3")["rs"].Single();
-            Assert.Equal("la niña", (string)mark["texto"]);
+            Assert.Equal(texto, (string)mark["texto"]);
             Assert.Empty(program.ApiJson("getPageMarcador&licencia=LIC-PDF-1&page=2")["rs"]);
-            Assert.Contains(program.Remote("gLMarc&l=LIC-PDF-1")["rs"], r => (string)r["texto"] == "la niña");
+            Assert.Contains(program.Remote("gLMarc&l=LIC-PDF-1")["rs"], r => (string)r["texto"] == texto);
 
             program.Api("removeMarcador&id=" + mark["id"]);
             Assert.Empty(program.ApiJson("getAllMarcador&licencia=LIC-PDF-1")["rs"]);
-            Assert.DoesNotContain(program.Remote("gLMarc&l=LIC-PDF-1")["rs"], r => (string)r["texto"] == "la niña");
+            Assert.DoesNotContain(program.Remote("gLMarc&l=LIC-PDF-1")["rs"], r => (string)r["texto"] == texto);
 
             program.Remote("uLMarc&l=LIC-PDF-1&p=1&dt=2026/01/02 10:00:00&txt=el faro&et=otra&d=0");
             program.Api("syncMarc&licencia=LIC-PDF-1");

@@ -104,9 +104,12 @@ namespace SpiralReaderMac.Tests
         [Fact]
         public void BookmarksAreKeptHereAndSentOn()
         {
-            program.Api("saveMarcador&licencia=LIC-EPB-1&page=2&texto=el muelle&etiqueta=nota");
+            // A quote, an ampersand and a line break must reach the list and the service whole.
+            string texto = "\"sal\" & pimienta\nel muelle";
+            program.Api("saveMarcador&licencia=LIC-EPB-1&page=2&texto=" + System.Uri.EscapeDataString(texto) + "&etiqueta=nota");
             var mark = program.ApiJson("getPageMarcador&licencia=LIC-EPB-1&page=2")["rs"].Single();
-            Assert.Contains(program.Remote("gLMarc&l=LIC-EPB-1")["rs"], r => (string)r["texto"] == "el muelle");
+            Assert.Equal(texto, (string)mark["texto"]);
+            Assert.Contains(program.Remote("gLMarc&l=LIC-EPB-1")["rs"], r => (string)r["texto"] == texto);
             program.Api("removeMarcador&id=" + mark["id"]);
             Assert.Empty(program.ApiJson("getAllMarcador&licencia=LIC-EPB-1")["rs"]);
             Assert.Empty(program.Remote("gLMarc&l=LIC-EPB-1")["rs"]);
