@@ -148,6 +148,15 @@ namespace SpiralReaderWindowsH
                     case "uusrdata":
                         Remote.GetRemoteUsrToken();
                         res = Remote.DoRemoteCall("?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + Remote.EncodeUrlValue(query["nombre"]) + "&p=" + Remote.EncodeUrlValue(query["password"]) + "&x=" + Remote.EncodeUrlValue(query["npassword"]));
+                        dynamic uobj = JsonConvert.DeserializeObject(res);
+                        if ((bool)uobj.success)
+                        {
+                            LocalData.nombre = string.IsNullOrEmpty(query["nombre"]) ? LocalData.nombre : query["nombre"];
+                            LocalData.pass = string.IsNullOrEmpty(query["npassword"]) ? LocalData.pass : query["npassword"];
+                            string ulocal = LocalData.AppdirPath + @"\local\ulocal.dcli";
+                            if (File.Exists(ulocal))
+                                LocalData.WriteUserLocal(LocalData.username, LocalData.userkey, LocalData.nombre, LocalData.pass, File.ReadAllLines(ulocal)[5]);
+                        }
                         break;
                     case "checkbook":
                         var fil = LocalData.GetBookFile(query["licencia"], "dci");

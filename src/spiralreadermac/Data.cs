@@ -183,6 +183,14 @@ namespace spiralreadermac
 					Remote.GetRemoteUsrToken();
 					u = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + Remote.EncodeUrlValue(columns["nombre"]) + "&p=" + Remote.EncodeUrlValue(columns["password"]) + "&x=" + Remote.EncodeUrlValue(columns["npassword"]);
 					responseString = Remote.DoRemoteCall(u);
+					dynamic uobj = JsonConvert.DeserializeObject(responseString);
+					if ((bool)uobj.success)
+					{
+						LocalData.nombre = string.IsNullOrEmpty(columns["nombre"]) ? LocalData.nombre : columns["nombre"];
+						LocalData.pass = string.IsNullOrEmpty(columns["npassword"]) ? LocalData.pass : columns["npassword"];
+						if (File.Exists(LocalData.UserLocalFile))
+							LocalData.WriteUserLocal(LocalData.username, LocalData.userkey, LocalData.nombre, LocalData.pass, File.ReadAllLines(LocalData.UserLocalFile)[5]);
+					}
 					break;
 
 				case "gdefnition":

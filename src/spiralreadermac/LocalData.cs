@@ -18,7 +18,7 @@ namespace spiralreadermac
         public static readonly string AppdirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SpiralDocs");
         public static readonly string AppdirPortadas = Path.Combine(AppdirPath, "Portadas");
         public static readonly string LocalDb = Path.Combine(AppdirPath, "Db.db");
-        private static readonly string UserLocalFile = Path.Combine(AppdirPath, "local", "ulocal.dcli");
+        internal static readonly string UserLocalFile = Path.Combine(AppdirPath, "local", "ulocal.dcli");
         private static readonly string PasswordHash = "PASSWORD_HASH_PLACEHOLDER";
         private static readonly string SaltKey = "SALT_KEY_PLACEHOLDER";
         private static readonly string VIKey = "IV_PLACEHOLDER16";

@@ -45,7 +45,12 @@ namespace SpiralReader.Tests
         {
             Assert.Equal("Ana Lectora", (string)program.ApiJson("usrdata")["nombre"]);
             Assert.False((bool)program.ApiJson("uusrdata&nombre=Ana&password=wrong&npassword=x")["success"]);
-            Assert.True((bool)program.ApiJson("uusrdata&nombre=Ana Lectora&password=lector123&npassword=lector123")["success"]);
+            Assert.True((bool)program.ApiJson("uusrdata&nombre=Ana Marta&password=lector123&npassword=clave2024")["success"]);
+            Assert.Equal("Ana Marta", (string)program.ApiJson("usrdata")["nombre"]);
+            Assert.NotEqual("", (string)program.ApiJson("getToken")["t"]);
+            Assert.Contains("LIC-PDF-1", program.Api("getremoteitems&prestamo=&perpetuidad=&descargada="));
+            Assert.Equal("{\"success\":true}", program.Api("isUserLocal"));
+            Assert.True((bool)program.ApiJson("uusrdata&nombre=Ana Lectora&password=clave2024&npassword=lector123")["success"]);
         }
 
         [Fact]

@@ -62,6 +62,12 @@ namespace SpiralReaderMac.Tests
         {
             Assert.Equal("Ana Lectora", (string)program.ApiJson("usrdata")["nombre"]);
             Assert.False((bool)program.ApiJson("uusrdata&nombre=Ana&password=wrong&npassword=x")["success"]);
+            Assert.True((bool)program.ApiJson("uusrdata&nombre=Ana Marta&password=lector123&npassword=clave2024")["success"]);
+            Assert.Equal("Ana Marta", (string)program.ApiJson("usrdata")["nombre"]);
+            Assert.NotEqual("", (string)program.ApiJson("getToken")["t"]);
+            Assert.Contains("LIC-EPB-1", program.Api("getremoteitems&shelf=1&prestamo=&perpetuidad=&vigente=1&descargada="));
+            Assert.Equal("http://localhost:8820/view/?v=main.html&s=main.js", program.Launch());
+            Assert.True((bool)program.ApiJson("uusrdata&nombre=Ana Lectora&password=clave2024&npassword=lector123")["success"]);
         }
 
         [Fact]
