@@ -118,32 +118,29 @@ public class Service : IDisposable
         }
     }
 
-    // Dictionary: word|definition|... lines of data/words.txt, in the entries API's shape.
+    // Dictionary: word|definition|... lines of data/words.txt, as results/lexicalEntries/entries/senses/definitions.
     static Reply Dictionary(string word)
     {
         var line = Resource("words.txt").Trim().Split('\n').Select(l => l.Trim().Split('|')).FirstOrDefault(p => p[0] == word);
         if (line == null)
         {
-            return Json(new JObject { ["error"] = "No entry found matching supplied source_lang, word and provided filters" }, 404);
+            return Fail("no such word", 404);
         }
         var senses = new JArray(line.Skip(1).Select(d => new JObject { ["definitions"] = new JArray(d) }));
-        var entry = new JObject { ["entries"] = new JArray(new JObject { ["senses"] = senses }), ["language"] = "es", ["text"] = word };
-        var result = new JObject { ["id"] = word, ["language"] = "es", ["lexicalEntries"] = new JArray(entry), ["type"] = "headword", ["word"] = word };
-        return Json(new JObject { ["id"] = word, ["metadata"] = new JObject { ["provider"] = "BookService stand-in" }, ["results"] = new JArray(result), ["word"] = word });
+        var entry = new JObject { ["entries"] = new JArray(new JObject { ["senses"] = senses }) };
+        return Json(new JObject { ["results"] = new JArray(new JObject { ["lexicalEntries"] = new JArray(entry) }) });
     }
 
-    // Translator: apertium spa-eng for to=en, eng-spa for to=es; http picks the error's shape.
+    // Translator: apertium spa-eng for to=en, eng-spa for to=es; http answers another language with 400.
     public static Reply Translate(string to, string[] texts, bool http)
     {
         string mode = to == "en" ? "spa-eng" : to == "es" ? "eng-spa" : null;
         if (mode == null)
         {
-            return http ? Json(new JObject { ["error"] = new JObject { ["code"] = 400036, ["message"] = "The target language is not valid." } }, 400) : Fail("unsupported language");
+            return Fail("unsupported language", http ? 400 : 200);
         }
-        var detected = new JObject { ["language"] = to == "en" ? "es" : "en", ["score"] = 1.0 };
         return Json(new JArray(texts.Select(t => new JObject
         {
-            ["detectedLanguage"] = detected,
             ["translations"] = new JArray(new JObject { ["text"] = Apertium(mode, t), ["to"] = to })
         })));
     }

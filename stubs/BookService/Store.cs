@@ -178,10 +178,8 @@ public class Store
                     return Fail(Expired(l) ? "expired" : "no equipment", Expired(l) ? 403 : 400);
                 }
                 downloads.Add(q["l"] + "|" + q["e"]);
-                var info = Row(l, q["e"]);
-                info["plataforma"] = q["s"];
                 var b = books[(long)l["idlibro"]];
-                return new Reply { Type = "application/octet-stream", Body = Files.Dcmf(user, q["e"], q["l"], Files.Content(b), Files.Utf(info.ToString()), Cits(b).Body) };
+                return new Reply { Type = "application/octet-stream", Body = Files.Dcmf(user, q["e"], q["l"], Files.Content(b), Files.Utf(Row(l, q["e"]).ToString()), Cits(b).Body) };
             case "gBP":
             case "GAP":
             case "gBL":
@@ -268,13 +266,12 @@ public class Store
                 var cat = lib["libros"].Select(x => books[(long)x]);
                 if (a == "cLB")
                 {
-                    int days = Int(q["n"], 0);
                     var cbk = cat.FirstOrDefault(x => (string)x["idlibro"] == q["b"]);
-                    if (cbk == null || days < 1 || days > 90)
+                    if (cbk == null)
                     {
-                        return Fail(cbk == null ? "book not in catalogue" : "invalid days");
+                        return Fail("book not in catalogue");
                     }
-                    return Lend("OFF", user, cbk["idlibro"], 1, 0, days);
+                    return Lend("OFF", user, cbk["idlibro"], 1, 0, Int(q["n"], 0));
                 }
                 string o = Q("o").Trim().ToLowerInvariant();
                 cat = cat.Where(x => ((string)x["titulo"] + " " + x["autor"]).ToLowerInvariant().Contains(o) && (Q("ep") == "" || (q["ep"] == "1") == ((int)x["epub"] == 1)));
