@@ -10,10 +10,7 @@ namespace EmbedIO.Files
     {
         private static readonly Dictionary<string, string> MimeTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            [".html"] = "text/html", [".htm"] = "text/html", [".js"] = "text/javascript", [".css"] = "text/css",
-            [".png"] = "image/png", [".jpg"] = "image/jpeg", [".jpeg"] = "image/jpeg", [".svg"] = "image/svg+xml",
-            [".json"] = "application/json", [".ico"] = "image/x-icon", [".gif"] = "image/gif", [".woff"] = "font/woff",
-            [".woff2"] = "font/woff2", [".mp3"] = "audio/mpeg", [".wav"] = "audio/wav", [".pdf"] = "application/pdf",
+            [".html"] = "text/html", [".js"] = "text/javascript", [".css"] = "text/css",
         };
 
         private readonly string root;
@@ -22,24 +19,17 @@ namespace EmbedIO.Files
             : base(baseRoute)
         {
             root = Path.GetFullPath(fileSystemPath).TrimEnd(Path.DirectorySeparatorChar);
-            IsImmutable = isImmutable;
         }
 
-        public bool IsImmutable { get; }
-
-        // Only remembered: every request reads the file again.
-        public bool ContentCaching { get; private set; }
-
+        // Nothing is cached: every request reads the file again.
         public FileModule WithContentCaching(bool value)
         {
-            ContentCaching = value;
             return this;
         }
 
         internal override async Task<bool> HandleAsync(IHttpContext context, string relativePath)
         {
-            string method = context.Request.HttpMethod;
-            if (method != "GET" && method != "HEAD")
+            if (context.Request.HttpMethod != "GET")
             {
                 return false;
             }
@@ -54,10 +44,6 @@ namespace EmbedIO.Files
                 }
                 path = Path.Combine(path, name);
             }
-            if (Directory.Exists(path))
-            {
-                path = Path.Combine(path, "index.html");
-            }
             path = Path.GetFullPath(path);
             if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(path))
             {
@@ -67,10 +53,7 @@ namespace EmbedIO.Files
             {
                 context.Response.ContentType = MimeTypes.TryGetValue(Path.GetExtension(path), out string type) ? type : "application/octet-stream";
                 context.Response.ContentLength64 = file.Length;
-                if (method == "GET")
-                {
-                    await file.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
-                }
+                await file.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
             }
             return true;
         }

@@ -17,8 +17,6 @@ namespace EmbedIO.WebApi
     {
         public IHttpContext HttpContext { get; internal set; }
 
-        public HttpListenerRequest Request => HttpContext.Request;
-
         public HttpListenerResponse Response => HttpContext.Response;
     }
 

@@ -9,9 +9,9 @@ using System.Threading.Tasks;
 
 namespace EmbedIO
 {
-    public enum HttpListenerMode { EmbedIO, Microsoft }
+    public enum HttpListenerMode { EmbedIO }
 
-    public enum HttpVerbs { Any, Delete, Get, Head, Options, Patch, Post, Put }
+    public enum HttpVerbs { Any, Get, Post }
 
     public enum WebServerState { Created, Loading, Listening, Stopped }
 
@@ -19,17 +19,15 @@ namespace EmbedIO
     {
         public List<string> UrlPrefixes { get; } = new List<string>();
 
-        public HttpListenerMode Mode { get; private set; }
-
         public WebServerOptions WithUrlPrefix(string urlPrefix)
         {
             UrlPrefixes.Add(urlPrefix.EndsWith("/") ? urlPrefix : urlPrefix + "/");
             return this;
         }
 
+        // There is one mode, HttpListener's.
         public WebServerOptions WithMode(HttpListenerMode mode)
         {
-            Mode = mode;
             return this;
         }
     }
@@ -129,17 +127,10 @@ namespace EmbedIO
         public WebServerState State { get; private set; }
 
         // Returns once the listener is started; the returned task runs the accept loop until the server stops.
-        public Task RunAsync(CancellationToken cancellationToken = default)
+        public Task RunAsync()
         {
             HttpListener started = new HttpListener();
-            lock (sync)
-            {
-                if (State != WebServerState.Created)
-                {
-                    return Task.FromException(new InvalidOperationException("The web server has already been started."));
-                }
-                listener = started;
-            }
+            listener = started;
             try
             {
                 SetState(WebServerState.Loading);
@@ -155,7 +146,6 @@ namespace EmbedIO
                 return Task.FromException(ex);
             }
             SetState(WebServerState.Listening);
-            cancellationToken.Register(Dispose);
             return AcceptLoopAsync(started);
         }
 

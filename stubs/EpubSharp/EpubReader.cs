@@ -18,10 +18,6 @@ namespace EpubSharp
         // when leaveOpen is true; its position is put back where it was.
         public static EpubBook Read(Stream stream, bool leaveOpen)
         {
-            if (stream == null)
-            {
-                throw new ArgumentNullException(nameof(stream));
-            }
             var copy = new MemoryStream();
             long start = stream.CanSeek ? stream.Position : 0;
             stream.CopyTo(copy);

@@ -14,10 +14,6 @@ namespace Microsoft.CognitiveServices.Speech.Audio
 
         public static AudioConfig FromWavFileOutput(string filename)
         {
-            if (string.IsNullOrEmpty(filename))
-            {
-                throw new ArgumentException("A file name is needed.", nameof(filename));
-            }
             return new AudioConfig(filename);
         }
 

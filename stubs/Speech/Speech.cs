@@ -33,7 +33,7 @@ namespace Microsoft.CognitiveServices.Speech
 
         public SpeechSynthesizer(SpeechConfig speechConfig, AudioConfig audioConfig)
         {
-            this.audioConfig = audioConfig ?? throw new ArgumentNullException(nameof(audioConfig));
+            this.audioConfig = audioConfig;
         }
 
         // Runs "espeak-ng --stdin -w PATH" with the text on standard input and completes
