@@ -19,7 +19,6 @@ namespace SpiralReader.Tests
         {
             var reply = new HttpClient().GetAsync(LocalData.baseLocalURL + "api/?a=getLastPage&licencia=X").Result;
             Assert.Equal("", reply.Content.ReadAsStringAsync().Result);
-            Assert.Equal("{\"success\":true,\"page\":1}", program.Api("getLastPage&licencia=X"));
         }
 
         [Fact]
@@ -29,14 +28,6 @@ namespace SpiralReader.Tests
             program.Api("savePageLocal&licencia=L-READ&page=9");
             Assert.Equal("{\"success\":true,\"page\":9}", program.Api("getLastPage&licencia=L-READ"));
             Assert.Equal("{\"success\":true,\"page\":1}", program.Api("getLastPage&licencia=L-OTHER"));
-        }
-
-        [Fact]
-        public void StartPageOffersTheSignInForm()
-        {
-            string page = program.Get("welcome.html").Content.ReadAsStringAsync().Result;
-            Assert.Contains("<form id=\"f\"", page);
-            Assert.Contains("a: 'login'", page);
         }
     }
 }

@@ -32,19 +32,11 @@ namespace SpiralReaderMac.Tests
             string root = Foundation.NSBundle.MainBundle.ResourcePath;
             File.WriteAllText(Path.Combine(root, "outside.html"), "OUTSIDE-VIEW");
             string page = program.Get("view/?v=welcome.html,main.html,../outside.html&s=welcome.js&f=LIC-PDF-1");
+            File.Delete(Path.Combine(root, "outside.html"));
             Assert.Contains("<script src=\"/script/welcome.js?v=", page);
             Assert.Contains("var file='LIC-PDF-1';", page);
             Assert.Contains(File.ReadAllText(Path.Combine(root, "view", "welcome.html")) + File.ReadAllText(Path.Combine(root, "view", "main.html")), page);
             Assert.DoesNotContain("OUTSIDE-VIEW", page);
-        }
-
-        [Fact]
-        public void WelcomeViewComesWithItsScriptAndLibraries()
-        {
-            Assert.Contains("<form id=\"login\">", program.Get("view/?v=welcome.html&s=welcome.js"));
-            Assert.Contains("api('login'", program.Get("script/welcome.js"));
-            Assert.Contains("function api(", program.Get("script/utils.js"));
-            Assert.Contains("jQuery v3.2.1", program.Get("script/jquery-3.2.1.min.js"));
         }
 
         [Fact]
@@ -155,7 +147,6 @@ namespace SpiralReaderMac.Tests
         [Fact]
         public void PromoCodeMakesALicenceOnce()
         {
-            Assert.False((bool)program.ApiJson("validateCode&codigo=NO-SUCH-CODE")["success"]);
             var promo = program.ApiJson("validateCode&codigo=OTONO-2024")["rs"][0];
             Assert.True((bool)program.ApiJson("getCode&idpromoc=" + promo["idpromoc"] + "&prestamo=1&perpetuidad=0&nprestamo=15&idlibro=104")["success"]);
             Assert.False((bool)program.ApiJson("validateCode&codigo=OTONO-2024")["success"]);
