@@ -1,4 +1,4 @@
-// Stand-in for the WebView2 WinForms control (Microsoft.Web.WebView2.WinForms; the WebView2 runtime doesn't run here): a plain control that opens Source in the browser named by SPIRAL_BROWSER, or prints the address when it is unset.
+// Stand-in for the WebView2 WinForms control (Microsoft.Web.WebView2.WinForms; the WebView2 runtime doesn't run here): a plain control that opens Source in the browser named by SPIRAL_BROWSER, and prints the address with its user agent.
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -86,14 +86,14 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         // Starts the program of SPIRAL_BROWSER (its first word; the rest are its arguments) on Source with the user
-        // agent and a fresh profile folder, closing the browser opened before; without SPIRAL_BROWSER it prints the address.
+        // agent and a fresh profile folder, closing the browser opened before; it prints the address and the user agent either way.
         private void Open()
         {
             string userAgent = CoreWebView2.Settings.UserAgent;
             string command = Environment.GetEnvironmentVariable("SPIRAL_BROWSER");
+            Console.WriteLine("WebView2 stand-in: open " + source.AbsoluteUri + " (user agent: " + userAgent + ")");
             if (string.IsNullOrWhiteSpace(command))
             {
-                Console.WriteLine("WebView2 stand-in: open " + source.AbsoluteUri + " (user agent: " + userAgent + ")");
                 return;
             }
             CloseBrowser();

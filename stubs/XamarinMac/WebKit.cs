@@ -11,14 +11,12 @@ namespace WebKit
     {
         private Process browser;
 
-        // The address of the last LoadRequest, of this web view and of any.
-        public string Url { get; private set; }
-
+        // The address of the last LoadRequest of any web view.
         public static string LastUrl { get; private set; }
 
         public void LoadRequest(NSUrlRequest request)
         {
-            Url = LastUrl = request.Url.AbsoluteString;
+            string Url = LastUrl = request.Url.AbsoluteString;
             string command = Environment.GetEnvironmentVariable("SPIRAL_BROWSER");
             if (string.IsNullOrWhiteSpace(command))
             {

@@ -8,7 +8,8 @@ function load() {
     var mine = {}, h = '';
     $.each($.isArray(r) ? r : [], function (i, b) {
       mine[b.licencia] = 1;
-      h += row('/api/lp/' + b.licencia, b, btn('read', 'Read', b.licencia) + btn('back', 'Give back', b.licencia));
+      // The reader here opens PDFs only: no EPUB, and no audiobook (the one without text).
+      h += row('/api/lp/' + b.licencia, b, (b.epub != 1 && b.textenabled == 1 ? btn('read', 'Read', b.licencia) : '') + btn('back', 'Give back', b.licencia));
     });
     $('#local').html(h || '<p>No books here yet.</p>');
     api('getremoteitems', { shelf: 1, prestamo: '', perpetuidad: '', vigente: 1, descargada: '' }, function (r) {
