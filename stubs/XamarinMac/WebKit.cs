@@ -16,17 +16,17 @@ namespace WebKit
 
         public void LoadRequest(NSUrlRequest request)
         {
-            string Url = LastUrl = request.Url.AbsoluteString;
+            string url = LastUrl = request.Url.AbsoluteString;
             string command = Environment.GetEnvironmentVariable("SPIRAL_BROWSER");
             if (string.IsNullOrWhiteSpace(command))
             {
-                Console.WriteLine("WKWebView stand-in: open " + Url);
+                Console.WriteLine("WKWebView stand-in: open " + url);
                 return;
             }
             Dispose(true);
             string[] words = command.Trim().Split(new[] { ' ' }, 2);
             string profileDir = Path.Combine(Path.GetTempPath(), "spiral-browser-" + Guid.NewGuid().ToString("N"));
-            browser = Process.Start(words[0], (words.Length > 1 ? words[1] : "") + " \"--app=" + Url + "\" \"--user-data-dir=" + profileDir
+            browser = Process.Start(words[0], (words.Length > 1 ? words[1] : "") + " \"--app=" + url + "\" \"--user-data-dir=" + profileDir
                 + "\" --no-first-run --disable-background-networking --disable-component-update --disable-sync");
         }
 
