@@ -15,7 +15,7 @@ namespace EmbedIO.Files
 
         private readonly string root;
 
-        public FileModule(string baseRoute, string fileSystemPath, bool isImmutable)
+        public FileModule(string baseRoute, string fileSystemPath)
             : base(baseRoute)
         {
             root = Path.GetFullPath(fileSystemPath).TrimEnd(Path.DirectorySeparatorChar);
@@ -61,9 +61,10 @@ namespace EmbedIO.Files
 
     public static class FileModuleExtensions
     {
+        // isImmutable only matters to caching, which this stand-in does not do.
         public static WebServer WithStaticFolder(this WebServer server, string baseRoute, string fileSystemPath, bool isImmutable, Action<FileModule> configure)
         {
-            var module = new FileModule(baseRoute, fileSystemPath, isImmutable);
+            var module = new FileModule(baseRoute, fileSystemPath);
             configure?.Invoke(module);
             return server.AddModule(module);
         }
