@@ -28,7 +28,7 @@ namespace spiralreadermac
             
             base.ViewDidLoad();
             LocalData.equipmentid= LocalData.GetProcId();
-            var server = CreateWebServer("http://*:8820");
+            var server = CreateWebServer("http://localhost:8820");
             server.RunAsync();
 
             string furl = "http://localhost:8820/view/?v=welcome.html&s=welcome.js";

@@ -27,12 +27,12 @@ namespace spiralreadermac
             string content = "<meta charset=\"utf-8\" /><title>Spiral Reader</title><meta name=\"viewport\" content=\"width=device-width, initial-scale=1\"><link rel=\"stylesheet\" href=\"/ulkit/css/uikit.min.css\" /><link rel=\"stylesheet\" href=\"/styles.css?v="+ GetCurrentTimeMillis()+"\" /><script src=\"/ulkit/js/uikit.min.js\"></script><script src=\"/ulkit/js/uikit-icons.min.js\"></script><script src=\"/script/jquery-3.2.1.min.js\"></script><script src=\"/script/utils.js?v="+ GetCurrentTimeMillis() + "\"></script>";
             foreach (string s in scripts)
             {
-                content += "<script src=\"/script/" + s + "?v="+ GetCurrentTimeMillis() + "\"></script>";
+                content += "<script src=\"/script/" + System.Net.WebUtility.HtmlEncode(s) + "?v="+ GetCurrentTimeMillis() + "\"></script>";
             }
 
             if(filename!= "")
             {
-                content += "<script>var file='" + filename + "';</script>";
+                content += "<script>var file=" + JsonConvert.ToString(filename, '\'', StringEscapeHandling.EscapeHtml) + ";</script>";
             }
 
             return content;
@@ -72,7 +72,7 @@ namespace spiralreadermac
             NameValueCollection nvc = base.HttpContext.Request.QueryString;
 
             // capturar los nombre de los archivos a cargar para la vista, scripts y filename
-            string viewfilename = nvc["v"];
+            string viewfilename = nvc["v"] ?? "";
 
             string filename = "";
             string[] script = new string[0];

@@ -1,5 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using spiralreadermac;
 using Xunit;
@@ -24,6 +28,13 @@ namespace SpiralReaderMac.Tests
             Assert.Equal("http://localhost:8820/view/?v=main.html&s=main.js", program.Launch());
             program.Api("removelocal");
             Assert.Equal("http://localhost:8820/view/?v=welcome.html&s=welcome.js", program.Launch());
+
+            // The server is this computer's own: its other addresses refuse the port.
+            foreach (var address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+            {
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(address, 8820));
+            }
         }
 
         [Fact]
@@ -37,6 +48,11 @@ namespace SpiralReaderMac.Tests
             Assert.Contains("var file='LIC-PDF-1';", page);
             Assert.Contains(File.ReadAllText(Path.Combine(root, "view", "welcome.html")) + File.ReadAllText(Path.Combine(root, "view", "main.html")), page);
             Assert.DoesNotContain("OUTSIDE-VIEW", page);
+
+            // A file name with an apostrophe and a script name with quotes stay values of their script and attribute.
+            page = program.Get("view/?v=main.html&s=" + Uri.EscapeDataString("notas \"b\".js") + "&f=" + Uri.EscapeDataString("d'Arc.pdf"));
+            Assert.Contains("<script src=\"/script/notas &quot;b&quot;.js?v=", page);
+            Assert.Contains("<script>var file='d\\u0027Arc.pdf';</script>", page);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace SpiralReaderMac.Tests
     // view), on an empty SpiralDocs folder of the tests' own, and the book service stand-in that test.runsettings names.
     public class MacProgram : ProgramCalls, IDisposable
     {
-        public const string Local = "http://127.0.0.1:8820/";
+        public const string Local = "http://localhost:8820/";
         public readonly HttpClient Client = new HttpClient();
         public readonly BookService.Service Service = BookService.Service.Start(8832);
         public readonly string FirstView;
