@@ -124,6 +124,11 @@ namespace spiralreadermac
 
 				case "getCitaciones":
 					MemoryStream ms = LocalData.GetBookFile(columns["licencia"], "dcc");
+					if (ms == null)
+					{
+						responseString = "{\"success\":false}";
+						break;
+					}
 					StreamReader sr = new StreamReader(ms);
 					responseString = sr.ReadToEnd();
 					sr.Close();
@@ -266,25 +271,28 @@ namespace spiralreadermac
 		{
 
 			string portadafile = Path.Combine(LocalData.AppdirPortadas, licencia + ".png");
-			FileStream farchivo = new FileStream(portadafile, FileMode.Open, FileAccess.ReadWrite);
-
-			using (var output = this.HttpContext.OpenResponseStream())
+			using (FileStream farchivo = new FileStream(portadafile, FileMode.Open, FileAccess.Read))
 			{
+				using (var output = this.HttpContext.OpenResponseStream())
+				{
 
-				await farchivo.CopyToAsync(output);
+					await farchivo.CopyToAsync(output);
 
 
 
+				}
+
+
+				farchivo.Close();
 			}
-
-
-			farchivo.Close();
 		}
 
 		[Route(HttpVerbs.Get, "/f/{licencia}")]
 		public async Task GetContentFile(string licencia)
 		{
 			MemoryStream outStream = LocalData.GetBookFile(licencia, "dcf");
+			if (outStream == null)
+				throw HttpException.NotFound();
 
 			this.HttpContext.Response.ContentType = "application/pdf";
 

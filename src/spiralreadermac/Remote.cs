@@ -172,27 +172,30 @@ namespace spiralreadermac
             // The book file is written only after the response stream opens; GetResponse throws on
             // HTTP errors and that exception reaches the caller, unlike DoRemoteCall.
             // FileMode.Create truncates any earlier copy of the same licence.
-            Stream sfile = Remote.DoRemoteCallBin("?a=gBook&l=" + EncodeUrlValue(licencia) + "&e=" + LocalData.equipmentid + "&t=" + LocalData.token
-                                                  + "&i=" + EncodeUrlValue(LocalData.userkey) + "&s=" + "MacOS");
-            var newFileStream = new System.IO.FileStream(System.IO.Path.Combine(LocalData.AppdirPath, licencia + ".dcmf"), System.IO.FileMode.Create);
+            using (Stream sfile = Remote.DoRemoteCallBin("?a=gBook&l=" + EncodeUrlValue(licencia) + "&e=" + LocalData.equipmentid + "&t=" + LocalData.token
+                                                  + "&i=" + EncodeUrlValue(LocalData.userkey) + "&s=" + "MacOS"))
+            using (var newFileStream = new System.IO.FileStream(System.IO.Path.Combine(LocalData.AppdirPath, licencia + ".dcmf"), System.IO.FileMode.Create))
+            {
+                sfile.CopyTo(newFileStream);
+                sfile.Close();
+                sfile.Dispose();
+                newFileStream.Close();
 
-            sfile.CopyTo(newFileStream);
-            sfile.Close();
-            sfile.Dispose();
-            newFileStream.Close();
-
-            newFileStream.Dispose();
+                newFileStream.Dispose();
+            }
 
             // The token is renewed again before the cover request, so the cover call does not
             // reuse the token already sent with the book download.
             GetRemoteUsrToken(); // by default
-            Stream spic = Remote.DoRemoteCallBin("?a=gBP&i=" + EncodeUrlValue(LocalData.userkey) + "&b=" + EncodeUrlValue(itemkey) + "&t=" + LocalData.token);
-            var newFileStream2 = new System.IO.FileStream(System.IO.Path.Combine(LocalData.AppdirPortadas, licencia + ".png"), System.IO.FileMode.Create);
-            spic.CopyTo(newFileStream2);
-            spic.Close();
-            spic.Dispose();
-            newFileStream2.Close();
-            newFileStream2.Dispose();
+            using (Stream spic = Remote.DoRemoteCallBin("?a=gBP&i=" + EncodeUrlValue(LocalData.userkey) + "&b=" + EncodeUrlValue(itemkey) + "&t=" + LocalData.token))
+            using (var newFileStream2 = new System.IO.FileStream(System.IO.Path.Combine(LocalData.AppdirPortadas, licencia + ".png"), System.IO.FileMode.Create))
+            {
+                spic.CopyTo(newFileStream2);
+                spic.Close();
+                spic.Dispose();
+                newFileStream2.Close();
+                newFileStream2.Dispose();
+            }
         }
         public static string cleanCadService(string cadena)
         {
