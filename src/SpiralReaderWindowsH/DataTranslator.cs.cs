@@ -27,18 +27,26 @@ namespace SpiralReaderWindowsH
             SpeechConfig speechConfig = SpeechConfig.FromSubscription(SuscriptionKey, SuscriptionRegion);
 
 
-            // One fixed file name is shared by every request, so overlapping requests write, read
-            // and delete the same file.
-            string path = System.IO.Path.Combine(LocalData.AppdirPath, "speech.mp3");
+            // Each request has a file of its own, so overlapping requests don't write, read and
+            // delete each other's.
+            string path = System.IO.Path.Combine(LocalData.AppdirPath, "speech" + Guid.NewGuid().ToString("N") + ".mp3");
             MemoryStream memoryStream;
+            SpeechSynthesisResult result;
             // The synthesizer must be disposed before the file is opened again, so that the audio
             // output is flushed and the file handle is released.
             using (AudioConfig audioConfig = AudioConfig.FromWavFileOutput(path))
             {
                 using (SpeechSynthesizer synthesizer = new SpeechSynthesizer(speechConfig, audioConfig))
                 {
-                    synthesizer.SpeakTextAsync(LocalData.longText).Wait();
+                    result = synthesizer.SpeakTextAsync(LocalData.longText).Result;
                 }
+            }
+
+            // A cancelled synthesis (a bad key, no network) leaves an empty or partial file: no audio is sent.
+            if (result.Reason != ResultReason.SynthesizingAudioCompleted)
+            {
+                System.IO.File.Delete(path);
+                throw new HttpException(500, "Speech synthesis failed.");
             }
 
             FileStream fileStream = new FileStream(path, FileMode.Open);

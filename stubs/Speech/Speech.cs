@@ -20,11 +20,16 @@ namespace Microsoft.CognitiveServices.Speech
         }
     }
 
+    public enum ResultReason { SynthesizingAudioCompleted, Canceled }
+
     public class SpeechSynthesisResult
     {
-        internal SpeechSynthesisResult()
+        internal SpeechSynthesisResult(ResultReason reason)
         {
+            Reason = reason;
         }
+
+        public ResultReason Reason { get; }
     }
 
     public class SpeechSynthesizer : IDisposable
@@ -37,7 +42,8 @@ namespace Microsoft.CognitiveServices.Speech
         }
 
         // Runs "espeak-ng --stdin -w PATH" with the text on standard input and completes
-        // when espeak-ng has exited, so the WAV file is whole by then.
+        // when espeak-ng has exited, so the WAV file is whole by then; a failing espeak-ng
+        // cancels the synthesis, as the service does.
         public Task<SpeechSynthesisResult> SpeakTextAsync(string text)
         {
             return Task.Run(() => Speak(text ?? string.Empty));
@@ -58,12 +64,8 @@ namespace Microsoft.CognitiveServices.Speech
                 process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
                 process.StandardInput.Close();
                 process.WaitForExit();
-                if (process.ExitCode != 0)
-                {
-                    throw new InvalidOperationException("espeak-ng exited with code " + process.ExitCode + ".");
-                }
+                return new SpeechSynthesisResult(process.ExitCode == 0 ? ResultReason.SynthesizingAudioCompleted : ResultReason.Canceled);
             }
-            return new SpeechSynthesisResult();
         }
 
         private static string Quote(string argument)
