@@ -29,8 +29,9 @@ namespace SpiralReaderWindowsH
 		{
 			// Replaces the whole user agent string rather than appending to it, so local pages see
 			// only "EQ_" plus the equipment id. CoreWebView2 is null until this event fires, so
-			// this cannot be set earlier.
-			mainWeb.CoreWebView2.Settings.UserAgent = "EQ_" + LocalData.equipmentid;
+			// this cannot be set earlier, and stays null when the initialization failed.
+			if (e.IsSuccess)
+				mainWeb.CoreWebView2.Settings.UserAgent = "EQ_" + LocalData.equipmentid;
 		}
 
         private void CoreWebView2_NewWindowRequested(object sender , Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs e)

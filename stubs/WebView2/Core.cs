@@ -20,6 +20,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2InitializationCompletedEventArgs : EventArgs
     {
+        // The stand-in's initialization has nothing that can fail.
+        public bool IsSuccess => true;
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
