@@ -109,21 +109,25 @@ namespace SpiralReaderWindowsH
             {
                 GetRemoteUsrToken();
 
-                Stream sfile = Remote.DoRemoteCallBin("?a=gBook&l=" + EncodeUrlValue(licencia) + "&e=" + LocalData.equipmentid + "&t=" + LocalData.token
-                                                      + "&i=" + EncodeUrlValue(LocalData.userkey) + "&s=" + "Windows");
-                var newFileStream = new FileStream(Path.Combine(LocalData.AppdirPath, licencia + ".dcmf"), FileMode.Create);
-                sfile.CopyTo(newFileStream);
-                sfile.Close();
-                newFileStream.Close();
+                using (Stream sfile = Remote.DoRemoteCallBin("?a=gBook&l=" + EncodeUrlValue(licencia) + "&e=" + LocalData.equipmentid + "&t=" + LocalData.token
+                                                      + "&i=" + EncodeUrlValue(LocalData.userkey) + "&s=" + "Windows"))
+                using (var newFileStream = new FileStream(Path.Combine(LocalData.AppdirPath, licencia + ".dcmf"), FileMode.Create))
+                {
+                    sfile.CopyTo(newFileStream);
+                    sfile.Close();
+                    newFileStream.Close();
+                }
 
                 // An audiobook's cover comes from GAP, every other book's from gBP.
                 string cover = audiolibro == "1" ? "GAP" : "gBP";
                 GetRemoteUsrToken();
-                Stream spic = Remote.DoRemoteCallBin("?a=" + cover + "&i=" + EncodeUrlValue(LocalData.userkey) + "&b=" + EncodeUrlValue(itemkey) + "&t=" + LocalData.token);
-                var newFileStream2 = new FileStream(Path.Combine(LocalData.AppdirPortadas, licencia + ".png"), FileMode.Create);
-                spic.CopyTo(newFileStream2);
-                spic.Close();
-                newFileStream2.Close();
+                using (Stream spic = Remote.DoRemoteCallBin("?a=" + cover + "&i=" + EncodeUrlValue(LocalData.userkey) + "&b=" + EncodeUrlValue(itemkey) + "&t=" + LocalData.token))
+                using (var newFileStream2 = new FileStream(Path.Combine(LocalData.AppdirPortadas, licencia + ".png"), FileMode.Create))
+                {
+                    spic.CopyTo(newFileStream2);
+                    spic.Close();
+                    newFileStream2.Close();
+                }
                 return true;
             }
             catch (Exception)

@@ -42,21 +42,26 @@ namespace SpiralReaderWindowsH
             webRequest.ContentLength = byteArray.Length;
 
             // Write request data to request stream
-            Stream dataStream = webRequest.GetRequestStream();
-            dataStream.Write(byteArray, 0, byteArray.Length);
-            dataStream.Close();
+            Stream dataStream;
+            using (dataStream = webRequest.GetRequestStream())
+            {
+                dataStream.Write(byteArray, 0, byteArray.Length);
+                dataStream.Close();
+            }
 
             // Get the response.
-            HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
-            // Get the stream containing content returned by the server.
-            dataStream = response.GetResponseStream();
-            var reader = new StreamReader(dataStream);
-            var responseFromServer = reader.ReadToEnd();
-            result = responseFromServer;
+            using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
+            {
+                // Get the stream containing content returned by the server.
+                dataStream = response.GetResponseStream();
+                var reader = new StreamReader(dataStream);
+                var responseFromServer = reader.ReadToEnd();
+                result = responseFromServer;
 
-            // Cleanup the streams and the response.
-            dataStream.Close();
-            response.Close();
+                // Cleanup the streams and the response.
+                dataStream.Close();
+                response.Close();
+            }
 
             return result;
         }
