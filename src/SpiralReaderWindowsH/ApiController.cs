@@ -73,6 +73,11 @@ namespace SpiralReaderWindowsH
                         break;
                     case "getCitaciones":
                         MemoryStream fileText = LocalData.GetBookFile(query["licencia"], "dcc");
+                        if (fileText == null)
+                        {
+                            res = "{\"success\":false}";
+                            break;
+                        }
                         StreamReader reader = new StreamReader(fileText);
                         res = reader.ReadToEnd();
                         reader.Close();
@@ -205,6 +210,11 @@ namespace SpiralReaderWindowsH
                     case "getAbookIndex":
                         MemoryStream ms = new MemoryStream();
                         MemoryStream fileExtract = LocalData.GetBookFile(query["licencia"], "dcf");
+                        if (fileExtract == null)
+                        {
+                            res = "{\"success\":false}";
+                            break;
+                        }
                         fileExtract.CopyTo(ms);
                         fileExtract.Close();
                         ms.Position = 0;
@@ -287,10 +297,12 @@ namespace SpiralReaderWindowsH
                     || licencia.IndexOfAny(new[] { '/', '\\' }) >= 0)
                     throw HttpException.NotFound();
                 string filpath = LocalData.AppdirPortadas + "\\" + licencia + ".png";
-                FileStream farchivo = new FileStream(filpath, FileMode.Open);
-                using (var ms = HttpContext.OpenResponseStream(preferCompression: true))
-                    await farchivo.CopyToAsync(ms);
-                farchivo.Close();
+                using (FileStream farchivo = new FileStream(filpath, FileMode.Open, FileAccess.Read))
+                {
+                    using (var ms = HttpContext.OpenResponseStream(preferCompression: true))
+                        await farchivo.CopyToAsync(ms);
+                    farchivo.Close();
+                }
             }
         }
 
@@ -300,6 +312,8 @@ namespace SpiralReaderWindowsH
             if (LocalData.ValidateNav(HttpContext.Request.UserAgent))
             {
                 MemoryStream outStream = LocalData.GetBookFile(licencia, "dcf");
+                if (outStream == null)
+                    throw HttpException.NotFound();
                 using (var ms = HttpContext.OpenResponseStream(preferCompression: true))
                     await outStream.CopyToAsync(ms);
                 outStream.Close();
@@ -315,6 +329,8 @@ namespace SpiralReaderWindowsH
                 MemoryStream fileExtract;
 
                 fileExtract = LocalData.GetBookFile(licencia, "dcf");
+                if (fileExtract == null)
+                    throw HttpException.NotFound();
                 fileExtract.CopyTo(ms);
                 fileExtract.Close();
                 ms.Position = 0;
@@ -338,6 +354,8 @@ namespace SpiralReaderWindowsH
 
                 MemoryStream ms = new MemoryStream();
                 MemoryStream fileExtract = LocalData.GetBookFile(licencia, "dcf");
+                if (fileExtract == null)
+                    throw HttpException.NotFound();
                 fileExtract.CopyTo(ms);
                 fileExtract.Close();
                 ms.Position = 0;

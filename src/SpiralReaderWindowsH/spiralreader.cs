@@ -133,7 +133,7 @@ namespace SpiralReaderWindowsH
                 }
 
                 HtmlAttribute src = link.Attributes["src"];
-                if (src != null)
+                if (src != null && src.Value.IndexOf("http:") == -1 && src.Value.IndexOf("https:") == -1)
                 {
                     if (src.Value.IndexOf("../") != -1)
                     {
@@ -153,7 +153,7 @@ namespace SpiralReaderWindowsH
                     imgI.Attributes.Add("loading", "lazy");
                 }
             }
-            string css = @"<style>body { padding:20px; } .highlight {background - color: yellow;}mark {background: yellow;}mark.current {background: orange;}</style>";
+            string css = @"<style>body { padding:20px; } .highlight {background-color: yellow;}mark {background: yellow;}mark.current {background: orange;}</style>";
             string script_mark = "<script src=\"/script/mark.min.js\"></script>";
             string script_jquery = "<script src=\"/script/jquery-3.7.1.min.js\"></script>";
             string script_debounce = "<script src=\"/script/debounce.js\"></script>";
@@ -224,7 +224,9 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
         }
         public static string GetFirstEpubEntry(string licencia)
         {
-            EpubBook book = EpubReader.Read(LocalData.GetBookFile(licencia, "dcf"), true);
+            MemoryStream data = LocalData.GetBookFile(licencia, "dcf");
+            if (data == null) return "";
+            EpubBook book = EpubReader.Read(data, true);
             string rootfile = GetRootEpubPath(book);
             string entryfile= book.Format.Ncx.NavMap.NavPoints.OfType<EpubSharp.Format.NcxNavPoint>().FirstOrDefault().ContentSrc;
             return rootfile+ "/"+entryfile;
@@ -243,7 +245,9 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
         public static string GetContentTable(string licencia)
         {
             
-            EpubBook book = EpubReader.Read(LocalData.GetBookFile(licencia, "dcf"), true);
+            MemoryStream data = LocalData.GetBookFile(licencia, "dcf");
+            if (data == null) return "{\"success\":false}";
+            EpubBook book = EpubReader.Read(data, true);
             EpubSharp.Format.NcxNapMap navmap = book.Format.Ncx.NavMap;
             string ops = Path.GetDirectoryName(book.Format.Ocf.RootFilePath);
             ICollection<EpubSharp.Format.NcxNavPoint> listofnap = navmap.NavPoints;

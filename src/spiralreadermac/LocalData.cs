@@ -109,40 +109,42 @@ namespace spiralreadermac
             bool eGL = false;
             if (File.Exists(UserLocalFile))
             {
-                FileStream stream = new FileStream(UserLocalFile, FileMode.Open);
-                StreamReader sr = new StreamReader(stream, Encoding.UTF8);
-                string name = "";
-                int count = 0;
-                string svd = "0";
-                while ((name = sr.ReadLine()) != null)
+                using (FileStream stream = new FileStream(UserLocalFile, FileMode.Open))
+                using (StreamReader sr = new StreamReader(stream, Encoding.UTF8))
                 {
-                    switch (count)
+                    string name = "";
+                    int count = 0;
+                    string svd = "0";
+                    while ((name = sr.ReadLine()) != null)
                     {
-                        case 0: userkey = LocalData.Decrypt(name);
-                            break;
-                        case 1: nombre = LocalData.Decrypt(name);
-                            break;
-                        case 2: pass = LocalData.Decrypt(name);
-                            break;
-                        case 3: Convert.ToDateTime(LocalData.Decrypt(name));
-                            break;
-                        case 4: username = LocalData.Decrypt(name);
-                            break;
-                        case 5: svd = name;
-                            break;
+                        switch (count)
+                        {
+                            case 0: userkey = LocalData.Decrypt(name);
+                                break;
+                            case 1: nombre = LocalData.Decrypt(name);
+                                break;
+                            case 2: pass = LocalData.Decrypt(name);
+                                break;
+                            case 3: Convert.ToDateTime(LocalData.Decrypt(name));
+                                break;
+                            case 4: username = LocalData.Decrypt(name);
+                                break;
+                            case 5: svd = name;
+                                break;
+                        }
+                        count++;
                     }
-                    count++;
+                    if (svd == "1")
+                    {
+                        equipmentid = GetProcId();
+                        logged = true;
+                        eGL = true;
+                    }
+                    sr.Close();
+                    sr.Dispose();
+                    stream.Close();
+                    stream.Dispose();
                 }
-                if (svd == "1")
-                {
-                    equipmentid = GetProcId();
-                    logged = true;
-                    eGL = true;
-                }
-                sr.Close();
-                sr.Dispose();
-                stream.Close();
-                stream.Dispose();
             }
             return eGL;
         }
@@ -266,9 +268,10 @@ namespace spiralreadermac
             {
                 string outFile = Path.Combine(AppdirPath, LocalData.RandomString(32, true) + LocalData.GetCurrentTimeMillis().ToString() + ".tmpf");
                 File.Copy(pathfilebook, outFile, true);
+                FileStream stream = null;
                 try
                 {
-                    FileStream stream = new FileStream(outFile, FileMode.Open);
+                    stream = new FileStream(outFile, FileMode.Open);
                     ZipArchive za = new ZipArchive(stream, ZipArchiveMode.Read);
                     ZipArchiveEntry readmeEntry = za.GetEntry(licencia + "." + filetype);
                     var dataT = readmeEntry.Open();
@@ -284,6 +287,7 @@ namespace spiralreadermac
                 catch (Exception)
                 {
                 }
+                stream?.Close();
                 File.Delete(outFile);
             }
             return data;
@@ -359,6 +363,7 @@ namespace spiralreadermac
             {
                 var c = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
                 var rs = c.FindById(id);
+                if (rs == null) return qRS;
                 string page = rs.page.ToString();
                 string licencia = rs.licencia;
                 string txt = rs.texto;
@@ -376,6 +381,7 @@ namespace spiralreadermac
             {
                 var c = db.GetCollection<LibroLocal>("libros");
                 var book = c.FindOne(x => x.licencia.Equals(licencia));
+                if (book == null) return qRS;
                 int id = book.Id;
                 c.Delete(id);
                 string pfile = Path.Combine(AppdirPortadas, licencia + ".png");
