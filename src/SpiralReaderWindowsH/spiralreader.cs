@@ -165,13 +165,13 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
             HtmlNode head = doc.DocumentNode.SelectSingleNode("//head");
             string meta_viewport = "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">";
 
-            string ulkit_css = "<link rel=\"stylesheet\" href=\"/ulkit/css/uikit.min.css\" />";
-            string ulkit_js = "<script src=\"/ulkit/js/uikit.min.js\"></script>";
-            string ulkit_icon = "<script src=\"/ulkit/js/uikit-icons.min.js\"></script>";
+            string uikit_css = "<link rel=\"stylesheet\" href=\"/uikit/css/uikit.min.css\" />";
+            string uikit_js = "<script src=\"/uikit/js/uikit.min.js\"></script>";
+            string uikit_icon = "<script src=\"/uikit/js/uikit-icons.min.js\"></script>";
             head.PrependChild(HtmlNode.CreateNode(script));
-            head.PrependChild(HtmlNode.CreateNode(ulkit_icon));
-            head.PrependChild(HtmlNode.CreateNode(ulkit_js));
-            head.PrependChild(HtmlNode.CreateNode(ulkit_css));
+            head.PrependChild(HtmlNode.CreateNode(uikit_icon));
+            head.PrependChild(HtmlNode.CreateNode(uikit_js));
+            head.PrependChild(HtmlNode.CreateNode(uikit_css));
             head.PrependChild(HtmlNode.CreateNode(css));
             head.PrependChild(HtmlNode.CreateNode(script_debounce));
             head.PrependChild(HtmlNode.CreateNode(script_jwithinviewport));

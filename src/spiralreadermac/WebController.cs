@@ -24,7 +24,7 @@ namespace spiralreadermac
         // construye la cabecera del documento html con las referencias a los scripts que van a ser cargados
         private string ContructHead(string[] scripts, string filename)
         {
-            string content = "<meta charset=\"utf-8\" /><title>Spiral Reader</title><meta name=\"viewport\" content=\"width=device-width, initial-scale=1\"><link rel=\"stylesheet\" href=\"/ulkit/css/uikit.min.css\" /><link rel=\"stylesheet\" href=\"/styles.css?v="+ GetCurrentTimeMillis()+"\" /><script src=\"/ulkit/js/uikit.min.js\"></script><script src=\"/ulkit/js/uikit-icons.min.js\"></script><script src=\"/script/jquery-3.2.1.min.js\"></script><script src=\"/script/utils.js?v="+ GetCurrentTimeMillis() + "\"></script>";
+            string content = "<meta charset=\"utf-8\" /><title>Spiral Reader</title><meta name=\"viewport\" content=\"width=device-width, initial-scale=1\"><link rel=\"stylesheet\" href=\"/uikit/css/uikit.min.css\" /><link rel=\"stylesheet\" href=\"/styles.css?v="+ GetCurrentTimeMillis()+"\" /><script src=\"/uikit/js/uikit.min.js\"></script><script src=\"/uikit/js/uikit-icons.min.js\"></script><script src=\"/script/jquery-3.2.1.min.js\"></script><script src=\"/script/utils.js?v="+ GetCurrentTimeMillis() + "\"></script>";
             foreach (string s in scripts)
             {
                 content += "<script src=\"/script/" + System.Net.WebUtility.HtmlEncode(s) + "?v="+ GetCurrentTimeMillis() + "\"></script>";
