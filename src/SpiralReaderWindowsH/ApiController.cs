@@ -94,7 +94,7 @@ namespace SpiralReaderWindowsH
                         res = "{\"success\":true}";
                         break;
                     case "saveViewLocal":
-                        LocalData.SaveEpbuViewLocal(new LicenciaChapterView() { licencia = query["licencia"], filename = query["filename"] });
+                        LocalData.SaveEpubViewLocal(new LicenciaChapterView() { licencia = query["licencia"], filename = query["filename"] });
                         res = "{\"success\":true}";
                         break;
                     case "saveAudioLocal":

@@ -411,7 +411,7 @@ namespace SpiralReaderWindowsH
 
 
 
-        public static void SaveEpbuViewLocal(LicenciaChapterView lastview)
+        public static void SaveEpubViewLocal(LicenciaChapterView lastview)
         {
             using (var db = new LiteDatabase(LocalDb))
             {

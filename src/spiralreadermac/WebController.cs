@@ -22,7 +22,7 @@ namespace spiralreadermac
         }
 
         // construye la cabecera del documento html con las referencias a los scripts que van a ser cargados
-        private string ContructHead(string[] scripts, string filename)
+        private string ConstructHead(string[] scripts, string filename)
         {
             string content = "<meta charset=\"utf-8\" /><title>Spiral Reader</title><meta name=\"viewport\" content=\"width=device-width, initial-scale=1\"><link rel=\"stylesheet\" href=\"/uikit/css/uikit.min.css\" /><link rel=\"stylesheet\" href=\"/styles.css?v="+ GetCurrentTimeMillis()+"\" /><script src=\"/uikit/js/uikit.min.js\"></script><script src=\"/uikit/js/uikit-icons.min.js\"></script><script src=\"/script/jquery-3.2.1.min.js\"></script><script src=\"/script/utils.js?v="+ GetCurrentTimeMillis() + "\"></script>";
             foreach (string s in scripts)
@@ -89,7 +89,7 @@ namespace spiralreadermac
             string[] viewsname = viewfilename.Split(',');
 
             // data final
-            string data = @"<!DOCTYPE html><head>" + ContructHead(script, filename) + "</head><body>" + ConstructBody(viewsname) + "</body>";
+            string data = @"<!DOCTYPE html><head>" + ConstructHead(script, filename) + "</head><body>" + ConstructBody(viewsname) + "</body>";
 
             await HttpContext.SendStringAsync(data, "text/html", Encoding.UTF8);
         }
