@@ -145,42 +145,42 @@ namespace SpiralReaderWindowsH
 
         public static bool GetUserLocal()
         {
-            bool eGL = false;
+            bool remembered = false;
             string path = AppdirPath + @"\local\";
             if (File.Exists(path + "ulocal.dcli"))
             {
                 using (FileStream stream = new FileStream(path + "ulocal.dcli", FileMode.Open))
                 using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8))
                 {
-                    string name = "";
+                    string line = "";
                     int count = 0;
-                    string svd = "0";
-                    while (((name = sr.ReadLine()) != null))
+                    string saved = "0";
+                    while (((line = sr.ReadLine()) != null))
                     {
                     
                         switch (count)
                         {
-                            case 0: userkey = LocalData.Decrypt(name);
+                            case 0: userkey = LocalData.Decrypt(line);
                                 break;
-                            case 1: nombre = LocalData.Decrypt(name);
+                            case 1: nombre = LocalData.Decrypt(line);
                                 break;
-                            case 2: pass = LocalData.Decrypt(name);
+                            case 2: pass = LocalData.Decrypt(line);
                                 break;
-                            case 3: Convert.ToDateTime(LocalData.Decrypt(name));
+                            case 3: Convert.ToDateTime(LocalData.Decrypt(line));
                                 break;
-                            case 4: username = LocalData.Decrypt(name);
+                            case 4: username = LocalData.Decrypt(line);
                                 break;
-                            case 5: svd = name;
+                            case 5: saved = line;
                                 break;
 
                         }
                         count++;
                     }
-                    if (svd == "1")
+                    if (saved == "1")
                     {
                         equipmentid = GetProcId();
                         logged = true;
-                        eGL = true;
+                        remembered = true;
                     }
                     sr.Close();
                     sr.Dispose();
@@ -188,7 +188,7 @@ namespace SpiralReaderWindowsH
                     stream.Dispose();
                 }
             }
-            return eGL;
+            return remembered;
         }
 
         public static void RemoveUserLocal()
@@ -313,9 +313,9 @@ namespace SpiralReaderWindowsH
             string filenamebook = licencia + ".dcmf";
             FileStream stream = new FileStream(Path.Combine(AppdirPath, filenamebook), FileMode.Open);
             ZipArchive za = new ZipArchive(stream, ZipArchiveMode.Read);
-            ZipArchiveEntry readmeEntry = za.GetEntry(licencia + "." + filetype);
+            ZipArchiveEntry entry = za.GetEntry(licencia + "." + filetype);
             string fileout = licencia + "dce";
-            readmeEntry.ExtractToFile(Path.Combine(AppdirPath, fileout), true);
+            entry.ExtractToFile(Path.Combine(AppdirPath, fileout), true);
             za.Dispose();
             stream.Close();
             stream.Dispose();
@@ -343,12 +343,12 @@ namespace SpiralReaderWindowsH
                 {
                     stream = new FileStream(outFile, FileMode.Open);
                     ZipArchive za = new ZipArchive(stream, ZipArchiveMode.Read);
-                    ZipArchiveEntry readmeEntry = za.GetEntry(licencia + "." + filetype);
-                    var dataT = readmeEntry.Open();
-                    data = LocalData.DecryptFile(dataT);
+                    ZipArchiveEntry entry = za.GetEntry(licencia + "." + filetype);
+                    var entryStream = entry.Open();
+                    data = LocalData.DecryptFile(entryStream);
                     za.Dispose();
-                    dataT.Close();
-                    dataT.Dispose();
+                    entryStream.Close();
+                    entryStream.Dispose();
                     if (data != null)
                     {
                         data.Position = 0;
@@ -384,12 +384,12 @@ namespace SpiralReaderWindowsH
             }
             
             MemoryStream rs = new MemoryStream();
-            ZipArchiveEntry readmeEntry = zrs.GetEntry(innerFile);
-            if (readmeEntry != null)
+            ZipArchiveEntry entry = zrs.GetEntry(innerFile);
+            if (entry != null)
             {
-                string path = Path.GetDirectoryName(readmeEntry.FullName).Replace("\\","/");
-                var todos = readmeEntry.Open();
-                todos.CopyTo(rs);
+                string path = Path.GetDirectoryName(entry.FullName).Replace("\\","/");
+                var entryStream = entry.Open();
+                entryStream.CopyTo(rs);
                 rs.Position = 0;
                 if (EpubContent.IsCss(innerFile))
                 {
@@ -399,8 +399,8 @@ namespace SpiralReaderWindowsH
                 {
                     rs = EpubContent.ProcessHTML(rs,licencia,ops,path);
                 }
-                todos.Close();
-                todos.Dispose();
+                entryStream.Close();
+                entryStream.Dispose();
             }          
            
             return rs;

@@ -97,10 +97,10 @@ namespace SpiralReaderWindowsH
             string licencia = remote.licencia;
             using (var db = new LiteDatabase(LocalData.LocalDb))
             {
-                var col2 = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
+                var marcadores = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
                 // A remote bookmark is inserted only when no stored row has the same licence, page and text.
-                if (col2.Find(x => x.licencia.Equals(licencia)).Where(t => t.page == remote.page && t.licencia == licencia && t.texto == remote.texto).Count() == 0)
-                    col2.Insert(remote);
+                if (marcadores.Find(x => x.licencia.Equals(licencia)).Where(t => t.page == remote.page && t.licencia == licencia && t.texto == remote.texto).Count() == 0)
+                    marcadores.Insert(remote);
             }
         }
         public static bool SaveLibroLocal(string licencia, string itemkey, string audiolibro)

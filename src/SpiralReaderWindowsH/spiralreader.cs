@@ -182,8 +182,8 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
             HtmlNode body= doc.DocumentNode.SelectSingleNode("//body");
             string div_end = "<div style=\"display:table; width:100%;height:200px; min-height:200px;border-bottom:1px dotted #d5d5d5;\">&nbsp;</div>";
             body.AppendChild(HtmlNode.CreateNode(div_end));
-            string stringUnEditMe = doc.DocumentNode.OuterHtml;
-            return new MemoryStream(Encoding.UTF8.GetBytes(stringUnEditMe)) { Position = 0 };
+            string html = doc.DocumentNode.OuterHtml;
+            return new MemoryStream(Encoding.UTF8.GetBytes(html)) { Position = 0 };
         }
         public static MemoryStream ProcessCss(System.IO.MemoryStream Ostream, string licencia, string ops, string fileDirectory)
         {
@@ -214,8 +214,8 @@ $(window).scroll($.debounce( 1500, true, function(){}));$(window).scroll($.debou
                 }
                 sb.Append(line);
             }
-            var stringUnEditMe = sb.ToString();
-            return new MemoryStream(Encoding.UTF8.GetBytes(stringUnEditMe)) { Position = 0 };
+            var css = sb.ToString();
+            return new MemoryStream(Encoding.UTF8.GetBytes(css)) { Position = 0 };
         }
         public static string GetOPS(MemoryStream streamEpubFile)
         {

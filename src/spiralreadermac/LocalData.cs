@@ -106,39 +106,39 @@ namespace spiralreadermac
 
         public static bool GetUserLocal()
         {
-            bool eGL = false;
+            bool remembered = false;
             if (File.Exists(UserLocalFile))
             {
                 using (FileStream stream = new FileStream(UserLocalFile, FileMode.Open))
                 using (StreamReader sr = new StreamReader(stream, Encoding.UTF8))
                 {
-                    string name = "";
+                    string line = "";
                     int count = 0;
-                    string svd = "0";
-                    while ((name = sr.ReadLine()) != null)
+                    string saved = "0";
+                    while ((line = sr.ReadLine()) != null)
                     {
                         switch (count)
                         {
-                            case 0: userkey = LocalData.Decrypt(name);
+                            case 0: userkey = LocalData.Decrypt(line);
                                 break;
-                            case 1: nombre = LocalData.Decrypt(name);
+                            case 1: nombre = LocalData.Decrypt(line);
                                 break;
-                            case 2: pass = LocalData.Decrypt(name);
+                            case 2: pass = LocalData.Decrypt(line);
                                 break;
-                            case 3: Convert.ToDateTime(LocalData.Decrypt(name));
+                            case 3: Convert.ToDateTime(LocalData.Decrypt(line));
                                 break;
-                            case 4: username = LocalData.Decrypt(name);
+                            case 4: username = LocalData.Decrypt(line);
                                 break;
-                            case 5: svd = name;
+                            case 5: saved = line;
                                 break;
                         }
                         count++;
                     }
-                    if (svd == "1")
+                    if (saved == "1")
                     {
                         equipmentid = GetProcId();
                         logged = true;
-                        eGL = true;
+                        remembered = true;
                     }
                     sr.Close();
                     sr.Dispose();
@@ -146,7 +146,7 @@ namespace spiralreadermac
                     stream.Dispose();
                 }
             }
-            return eGL;
+            return remembered;
         }
 
         public static void RemoveUserLocal()
@@ -273,12 +273,12 @@ namespace spiralreadermac
                 {
                     stream = new FileStream(outFile, FileMode.Open);
                     ZipArchive za = new ZipArchive(stream, ZipArchiveMode.Read);
-                    ZipArchiveEntry readmeEntry = za.GetEntry(licencia + "." + filetype);
-                    var dataT = readmeEntry.Open();
-                    data = LocalData.DecryptFile(dataT);
+                    ZipArchiveEntry entry = za.GetEntry(licencia + "." + filetype);
+                    var entryStream = entry.Open();
+                    data = LocalData.DecryptFile(entryStream);
                     za.Dispose();
-                    dataT.Close();
-                    dataT.Dispose();
+                    entryStream.Close();
+                    entryStream.Dispose();
                     if (data != null)
                     {
                         data.Position = 0;

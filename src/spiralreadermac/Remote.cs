@@ -155,13 +155,13 @@ namespace spiralreadermac
             string licencia = remote.licencia;
             using (var db = new LiteDatabase(LocalData.LocalDb))
             {
-                var col2 = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
+                var marcadores = db.GetCollection<LicenciaMarcador>("licenciamarcadores");
                 // A remote bookmark counts as already present when a stored row has the same
                 // licence, page and text, and it is inserted only when no such row exists. Date
                 // and label are not compared, so a remote edit to only those fields is never
                 // copied locally.
-                if (col2.Find(x => x.licencia.Equals(licencia)).Where(t => t.page == Convert.ToInt32(remote.page) && t.licencia == licencia && t.texto == remote.texto).Count() == 0) // no exist only insert
-                    col2.Insert(remote);
+                if (marcadores.Find(x => x.licencia.Equals(licencia)).Where(t => t.page == Convert.ToInt32(remote.page) && t.licencia == licencia && t.texto == remote.texto).Count() == 0) // no exist only insert
+                    marcadores.Insert(remote);
             }
         }
         public static void SaveLibroLocal(string licencia, string itemkey)
