@@ -252,10 +252,8 @@ namespace SpiralReaderWindowsH
         private static MemoryStream DecryptFile(Stream stream)
         {
 
-            string y = userkey;
-            string tx = equipmentid;
-            byte[] keyBytes = Encoding.UTF8.GetBytes(y);
-            byte[] saltBytes = GenerateSalt(tx);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(userkey);
+            byte[] saltBytes = GenerateSalt(equipmentid);
 
             MemoryStream memoryStream = new MemoryStream();
 
@@ -695,7 +693,7 @@ namespace SpiralReaderWindowsH
                 int id = book.Id;
                 c.Delete(id);
                 string pfile = Path.Combine(AppdirPortadas, licencia + ".png");
-                File.Delete((pfile));
+                File.Delete(pfile);
                 string bfile = Path.Combine(AppdirPath, licencia + ".dcmf");
                 File.Delete(bfile);
                

@@ -160,7 +160,7 @@ namespace spiralreadermac
                 // licence, page and text, and it is inserted only when no such row exists. Date
                 // and label are not compared, so a remote edit to only those fields is never
                 // copied locally.
-                if (marcadores.Find(x => x.licencia.Equals(licencia)).Where(t => t.page == Convert.ToInt32(remote.page) && t.licencia == licencia && t.texto == remote.texto).Count() == 0) // no exist only insert
+                if (marcadores.Find(x => x.licencia.Equals(licencia)).Where(t => t.page == remote.page && t.licencia == licencia && t.texto == remote.texto).Count() == 0) // no exist only insert
                     marcadores.Insert(remote);
             }
         }
