@@ -23,25 +23,23 @@ namespace spiralreadermac
 		{
 			this.Response.ContentType = "application/json";
 			String responseString = "";
-			NameValueCollection columns = this.HttpContext.Request.QueryString;
-			string action = "";
-
-			action = columns["a"];
+			NameValueCollection query = this.HttpContext.Request.QueryString;
+			string action = query["a"];
 
 			String u = "";
-			switch (@action) {
+			switch (action) {
 
 				case "login": 
 
 					LocalData.CreateUserFolder();
-					responseString = Remote.DoLogin(columns["u"], columns["p"], columns["s"]);
+					responseString = Remote.DoLogin(query["u"], query["p"], query["s"]);
 
 				break;
 
 				case "getremoteitems":
 					Remote.GetRemoteUsrToken();
-					u = "?a=gUL&i=" + LocalData.userkey + "&p=" + columns["prestamo"]+ "&d=" + columns["perpetuidad"] + "&v=" + columns["vigente"] + "&o=" + columns["descargada"] +  "&t=" + LocalData.token;
-					if(columns["shelf"]!= null){
+					u = "?a=gUL&i=" + LocalData.userkey + "&p=" + query["prestamo"]+ "&d=" + query["perpetuidad"] + "&v=" + query["vigente"] + "&o=" + query["descargada"] +  "&t=" + LocalData.token;
+					if(query["shelf"]!= null){
 						u += "&q=" + LocalData.equipmentid;
 					}
 				
@@ -50,14 +48,14 @@ namespace spiralreadermac
 
 				case "validateCode":
 					Remote.GetRemoteUsrToken();
-					u = "?a=vCD&i=" + LocalData.userkey + "&c=" + Remote.EncodeUrlValue(columns["codigo"]) + "&t=" + LocalData.token ;
+					u = "?a=vCD&i=" + LocalData.userkey + "&c=" + Remote.EncodeUrlValue(query["codigo"]) + "&t=" + LocalData.token ;
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
 				case "getCode":
 					Remote.GetRemoteUsrToken();
-					u = "?a=cLC&i=" + LocalData.userkey + "&t=" + LocalData.token + "&ic=" + columns["idpromoc"] + "&l="
-					                + columns["prestamo"] + "&p=" + columns["perpetuidad"] + "&n=" + columns["nprestamo"] + "&b=" + columns["idlibro"] ;
+					u = "?a=cLC&i=" + LocalData.userkey + "&t=" + LocalData.token + "&ic=" + query["idpromoc"] + "&l="
+					                + query["prestamo"] + "&p=" + query["perpetuidad"] + "&n=" + query["nprestamo"] + "&b=" + query["idlibro"] ;
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
@@ -69,44 +67,44 @@ namespace spiralreadermac
 
 				case "getBooksBiblioteca":
 					Remote.GetRemoteUsrToken();
-					u = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + columns["idcliente"] + "&o=" + Remote.EncodeUrlValue(columns["bibliosearch"]) +
-						"&ep=0&p=" + columns["page"]+ "&l=" + columns["limit"];
+					u = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + query["idcliente"] + "&o=" + Remote.EncodeUrlValue(query["bibliosearch"]) +
+						"&ep=0&p=" + query["page"]+ "&l=" + query["limit"];
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
 				case "getOffline":
 					Remote.GetRemoteUsrToken();
-					u = "?a=cLB&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + columns["idcliente"] + "&n=" + columns["ndias"] + "&b=" + columns["idlibro"] ;
+					u = "?a=cLB&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + query["idcliente"] + "&n=" + query["ndias"] + "&b=" + query["idlibro"] ;
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
 				case "getLicencia":
-					Remote.SaveLibroLocal(columns["licencia"], columns["itemkey"]);
+					Remote.SaveLibroLocal(query["licencia"], query["itemkey"]);
 					LocalData.SaveLibroLocal(new LibroLocal {
-						idlibro = Convert.ToInt64(columns["idlibro"]),
-						prestamo = Convert.ToInt32(columns["prestamo"]),
-						perpetuidad = Convert.ToInt32(columns["perpetuidad"]),
-						f_licencia = Convert.ToDateTime(columns["f_licencia"]),
-						licencia = columns["licencia"],
-						itemkey = columns["itemkey"],
-						titulo = columns["titulo"],
-						subtitulo = columns["subtitulo"],
-						autor = columns["autor"],
-						editorial = columns["editorial"],
-						isbn = columns["isbn"],
-						isbnebook = columns["isbnebook"],
-						edicion = columns["edicion"],
-						anio = columns["anio"],
-						descripcion = columns["descripcion"],
-						epub = Convert.ToInt32(columns["epub"]),
-						f_vencimiento = Convert.ToDateTime(columns["f_vencimiento"]),
+						idlibro = Convert.ToInt64(query["idlibro"]),
+						prestamo = Convert.ToInt32(query["prestamo"]),
+						perpetuidad = Convert.ToInt32(query["perpetuidad"]),
+						f_licencia = Convert.ToDateTime(query["f_licencia"]),
+						licencia = query["licencia"],
+						itemkey = query["itemkey"],
+						titulo = query["titulo"],
+						subtitulo = query["subtitulo"],
+						autor = query["autor"],
+						editorial = query["editorial"],
+						isbn = query["isbn"],
+						isbnebook = query["isbnebook"],
+						edicion = query["edicion"],
+						anio = query["anio"],
+						descripcion = query["descripcion"],
+						epub = Convert.ToInt32(query["epub"]),
+						f_vencimiento = Convert.ToDateTime(query["f_vencimiento"]),
 						lastpage = 1 ,
-						textenabled = Convert.ToInt32(columns["textenabled"]),
-						audioenabled = Convert.ToInt32(columns["audioenabled"]),
-						idioma = columns["idioma"],
-						citacion = Convert.ToInt32(columns["citacion"]),
-                        p_copia = Convert.ToInt32(columns["p_copia"]),
-                        p_impresion = Convert.ToInt32(columns["p_impresion"])
+						textenabled = Convert.ToInt32(query["textenabled"]),
+						audioenabled = Convert.ToInt32(query["audioenabled"]),
+						idioma = query["idioma"],
+						citacion = Convert.ToInt32(query["citacion"]),
+                        p_copia = Convert.ToInt32(query["p_copia"]),
+                        p_impresion = Convert.ToInt32(query["p_impresion"])
 
 
 				});
@@ -123,7 +121,7 @@ namespace spiralreadermac
 					break;
 
 				case "getCitaciones":
-					MemoryStream ms = LocalData.GetBookFile(columns["licencia"], "dcc");
+					MemoryStream ms = LocalData.GetBookFile(query["licencia"], "dcc");
 					if (ms == null)
 					{
 						responseString = "{\"success\":false}";
@@ -137,20 +135,20 @@ namespace spiralreadermac
 
 				case "translate":
 					Remote.GetRemoteUsrToken();
-					u = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + columns["lang"]  + "&x=" + Remote.EncodeUrlValue(columns["text"]);
+					u = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + query["lang"]  + "&x=" + Remote.EncodeUrlValue(query["text"]);
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
 				case "savePageLocal":
-					LocalData.SavePageLocal(new LicenciaPage {licencia = columns["licencia"], pageview = Convert.ToInt32(columns["page"]), dateview = DateTime.Now.ToUniversalTime()});
+					LocalData.SavePageLocal(new LicenciaPage {licencia = query["licencia"], pageview = Convert.ToInt32(query["page"]), dateview = DateTime.Now.ToUniversalTime()});
 					responseString = "{\"success\":true}";
 
 					break;
 
 				case "saveMarcador":
-					LocalData.SaveMarcadorLocal(new LicenciaMarcador {licencia = columns["licencia"], page = Convert.ToInt32(columns["page"]), datemarcador = DateTime.Now.ToUniversalTime(), texto = columns["texto"], etiqueta = columns["etiqueta"]});
+					LocalData.SaveMarcadorLocal(new LicenciaMarcador {licencia = query["licencia"], page = Convert.ToInt32(query["page"]), datemarcador = DateTime.Now.ToUniversalTime(), texto = query["texto"], etiqueta = query["etiqueta"]});
 					Remote.GetRemoteUsrToken();
-					u = "?a=uLMarc&l=" + columns["licencia"] + "&p=" + columns["page"] + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + Remote.EncodeUrlValue(columns["texto"]) + "&et=" + Remote.EncodeUrlValue(columns["etiqueta"]) + "&d=0" + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
+					u = "?a=uLMarc&l=" + query["licencia"] + "&p=" + query["page"] + "&dt=" + Remote.DtToStringDb(DateTime.Now) + "&txt=" + Remote.EncodeUrlValue(query["texto"]) + "&et=" + Remote.EncodeUrlValue(query["etiqueta"]) + "&d=0" + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
 					Remote.DoRemoteCall(u);
 
 					responseString = "{\"success\":true}";
@@ -158,26 +156,26 @@ namespace spiralreadermac
 					break;
 
 				case "getLastPage":
-					responseString = LocalData.GetlastPage(columns["licencia"]);
+					responseString = LocalData.GetlastPage(query["licencia"]);
 					break;
 
 				case "getPageMarcador":
-					responseString = LocalData.GetMarcadorPage(columns["licencia"], columns["page"]);
+					responseString = LocalData.GetMarcadorPage(query["licencia"], query["page"]);
 					break;
 
 				case "getAllMarcador":
-					responseString = LocalData.GetAllBookmarcador(columns["licencia"]);
+					responseString = LocalData.GetAllBookmarcador(query["licencia"]);
 					break;
 
 				case "removeMarcador":
-					responseString = LocalData.RemoveMarcador(Convert.ToInt32( columns["id"]));
+					responseString = LocalData.RemoveMarcador(Convert.ToInt32( query["id"]));
 					break;
 
 				case "removeItem":
 					Remote.GetRemoteUsrToken();
-					u = "?a=dL&e=" + LocalData.equipmentid + "&l=" + columns["licencia"] + "&i=" + LocalData.userkey + "&t=" + LocalData.token;
+					u = "?a=dL&e=" + LocalData.equipmentid + "&l=" + query["licencia"] + "&i=" + LocalData.userkey + "&t=" + LocalData.token;
 					responseString = Remote.DoRemoteCall(u);
-					responseString = LocalData.RemoveItem(columns["licencia"]);
+					responseString = LocalData.RemoveItem(query["licencia"]);
 					break;
 
 				case "usrdata":
@@ -186,24 +184,24 @@ namespace spiralreadermac
 
 				case "uusrdata":
 					Remote.GetRemoteUsrToken();
-					u = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + Remote.EncodeUrlValue(columns["nombre"]) + "&p=" + Remote.EncodeUrlValue(columns["password"]) + "&x=" + Remote.EncodeUrlValue(columns["npassword"]);
+					u = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + Remote.EncodeUrlValue(query["nombre"]) + "&p=" + Remote.EncodeUrlValue(query["password"]) + "&x=" + Remote.EncodeUrlValue(query["npassword"]);
 					responseString = Remote.DoRemoteCall(u);
 					dynamic uobj = JsonConvert.DeserializeObject(responseString);
 					if ((bool)uobj.success)
 					{
-						LocalData.nombre = string.IsNullOrEmpty(columns["nombre"]) ? LocalData.nombre : columns["nombre"];
-						LocalData.pass = string.IsNullOrEmpty(columns["npassword"]) ? LocalData.pass : columns["npassword"];
+						LocalData.nombre = string.IsNullOrEmpty(query["nombre"]) ? LocalData.nombre : query["nombre"];
+						LocalData.pass = string.IsNullOrEmpty(query["npassword"]) ? LocalData.pass : query["npassword"];
 						if (File.Exists(LocalData.UserLocalFile))
 							LocalData.WriteUserLocal(LocalData.username, LocalData.userkey, LocalData.nombre, LocalData.pass, File.ReadAllLines(LocalData.UserLocalFile)[5]);
 					}
 					break;
 
 				case "gdefnition":
-					responseString = Remote.DoOXFORD_Definition(columns["word"]);
+					responseString = Remote.DoOXFORD_Definition(query["word"]);
 					break;
 
 				case "checkbook":
-					MemoryStream mse = LocalData.GetBookFile(columns["licencia"], "dci");
+					MemoryStream mse = LocalData.GetBookFile(query["licencia"], "dci");
 					if(mse != null)
 					{
 						responseString = "{\"success\":true}";
@@ -217,12 +215,12 @@ namespace spiralreadermac
 				case "getremoteCit":
 
 					Remote.GetRemoteUsrToken();
-					u = "?a=gLCit&l=" + columns["licencia"] + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
+					u = "?a=gLCit&l=" + query["licencia"] + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
 					responseString = Remote.DoRemoteCall(u);
 					break;
 
 				case "syncMarc":
-					Remote.UpdateLocalMarcadores(columns["licencia"]);
+					Remote.UpdateLocalMarcadores(query["licencia"]);
 					break;
 
 				case "getToken":
